@@ -9,4 +9,5 @@ internal enum CdnChecksumQaStatus
     Refused,
     Failed,
     Cancelled,
+    ExitMismatch,
 }

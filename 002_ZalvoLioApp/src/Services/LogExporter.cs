@@ -35,7 +35,7 @@ internal static class LogExporter
     public static async Task<BundleResult> ToBytesAsync()
     {
         var native = await NativeLogSnapshot.CollectAsync().ConfigureAwait(false);
-        return await Task.Run(() => ToBytes(native: native)).ConfigureAwait(false);
+        return await Task.Run(() => ToBytes(null, native)).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -53,8 +53,8 @@ public static class NetworkHardeningTest
         // Применить hardening
         Console.WriteLine("\n[Apply] Applying network hardening (LAN bypass=ON)...");
         var nh = new NetworkHardening();
-        // The LAN bypass routes checked in V3 depend on allowPrivateNetworks being true here.
-        nh.Apply(physAlias, physIndex, "VLESS.io VPN", tunIndex, allowPrivateNetworks: true);
+        // The LAN bypass routes checked in V3 depend on bypassLan being true here.
+        nh.Apply(physAlias, physIndex, "VLESS.io VPN", tunIndex, bypassLan: true);
 
         var issues = nh.Verify();
         if (issues.Count > 0)

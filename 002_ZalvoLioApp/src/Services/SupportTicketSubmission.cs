@@ -113,9 +113,9 @@ internal sealed class SupportTicketSubmission
             return;
 
         TicketKey = state.LastCreatedSupportTicketKey;
-        Status = _logsUnavailable ? SupportTicketSubmissionStatus.SucceededLogsUnavailable :
-            AttachLogs ? SupportTicketSubmissionStatus.SucceededWithLogs :
-            SupportTicketSubmissionStatus.SucceededWithoutLogs;
+        Status = _logsUnavailable ? SupportTicketSubmissionStatus.CreatedWithoutAvailableLogs :
+            AttachLogs ? SupportTicketSubmissionStatus.CreatedWithLogs :
+            SupportTicketSubmissionStatus.CreatedWithoutLogs;
         // Clears only the request; TicketKey and Status stay for display.
         ClearRequest();
     }

@@ -281,7 +281,7 @@ internal sealed class VpnConnectionManager : IDisposable
     }
 
     /// <summary>Query running byte counters for the live connection.</summary>
-    public (long Uplink, long Downlink) QueryStats()
+    public (long Up, long Down) QueryStats()
     {
         // Without a running engine, zeros are returned and the native counters are not queried.
         return _engineHandle <= 0 ? (0, 0) : (FerriteNative.GetUplinkBytes(), FerriteNative.GetDownlinkBytes());

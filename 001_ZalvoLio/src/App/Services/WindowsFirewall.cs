@@ -98,11 +98,11 @@ internal static class WindowsFirewall
         return result.ToArray();
     }
 
-    public static void AddRule(string name, bool allow, string? application = null, string? adapter = null, string? addresses = null, int protocol = 256, string? localPorts = null, string? remotePorts = null, string? icmpTypes = null)
+    public static void AddRule(string name, bool allow, string? program = null, string? interfaceAlias = null, string? remoteAddresses = null, int protocol = 256, string? localPorts = null, string? remotePorts = null, string? icmpTypesCodes = null)
     {
         WithPolicy(policy =>
         {
-            dynamic rule = CreateRule(name, allow, application, adapter, addresses, protocol, localPorts, remotePorts, icmpTypes);
+            dynamic rule = CreateRule(name, allow, program, interfaceAlias, remoteAddresses, protocol, localPorts, remotePorts, icmpTypesCodes);
             dynamic rules = null;
             try
             {

@@ -2,18 +2,6 @@ using Microsoft.Win32;
 
 namespace ZalvoLio.App.Services;
 
-internal sealed record HardeningRecoveryState
-{
-    public required InterfaceHostState Physical { get; init; }
-    public InterfaceHostState[] AdditionalPhysical { get; init; } = [];
-    public required InterfaceHostState Tun { get; init; }
-    public required bool Ipv6Enabled { get; init; }
-    public bool RestoreIpv6Binding { get; init; }
-    public int? SmartDns { get; init; }
-    public required RouteInventory Inventory { get; init; }
-    public List<NetworkRouteState> AddedRoutes { get; init; } = [];
-}
-
 /// <summary>Captures and restores Windows-owned VPN networking state.</summary>
 internal static class WindowsNetworkState
 {
