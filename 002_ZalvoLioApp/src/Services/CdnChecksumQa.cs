@@ -589,5 +589,47 @@ namespace ZalvoLio.App.Services
             new CdnChecksumQaResult(status, 0, 0, 0, string.Empty,
                 string.Empty, string.Empty, string.Empty, false, 0,
                 null, null, null);
+
+        /// <summary>
+        /// Lists the configuration's eligible public user legs and keeps, of its VLESS user
+        /// outbounds, only the one whose leg hash is legSha256, so the helper's engine can carry
+        /// the QA on no other leg. Routing rules that named a dropped outbound name the pinned one.
+        /// False, with the configuration unchanged, unless exactly one eligible leg matches.
+        /// </summary>
+        internal static bool TryPinNormalHelperLeg(
+            string configJson, string legSha256, out string pinnedConfig,
+            out CdnChecksumQaLegDescriptor? pinnedLeg, out CdnChecksumQaLegInventory eligibleLegs)
+        {
+            pinnedConfig = configJson;
+            pinnedLeg = null;
+            JsonObject? root = null;
+            try { root = JsonNode.Parse(configJson) as JsonObject; }
+            catch (JsonException) { }
+            var outbounds = root?["outbounds"] as JsonArray;
+            var users = (outbounds ?? []).OfType<JsonObject>()
+                .Where(outbound => Text(outbound, "tag", out var tag) && tag.StartsWith("outbound-", StringComparison.Ordinal)
+                    && Text(outbound, "protocol", out var protocol) && protocol == "vless")
+                .ToList();
+            var legs = users
+                .Select(outbound => TryGetPublicLegDescriptor(outbound, out var descriptor) ? (outbound, descriptor) : default)
+                .Where(leg => leg.descriptor is not null)
+                .ToList();
+            var sorted = legs.Select(leg => leg.descriptor).OrderBy(leg => leg.LegSha256, StringComparer.Ordinal).ToList();
+            eligibleLegs = new CdnChecksumQaLegInventory(DateTimeOffset.UtcNow, sorted.Count, sorted,
+                Hash(JsonSerializer.SerializeToUtf8Bytes(sorted.Select(leg => leg.LegSha256))));
+            var matches = legs.Where(leg => leg.descriptor.LegSha256 == legSha256).ToList();
+            if (matches.Count != 1) return false;
+            var pinned = matches[0].outbound;
+            Text(pinned, "tag", out var pinnedTag);
+            var dropped = users.Where(outbound => outbound != pinned)
+                .Select(outbound => { Text(outbound, "tag", out var tag); return tag; })
+                .ToHashSet(StringComparer.Ordinal);
+            foreach (var outbound in users.Where(outbound => outbound != pinned)) outbounds!.Remove(outbound);
+            foreach (var rule in ((root!["routing"] as JsonObject)?["rules"] as JsonArray ?? []).OfType<JsonObject>())
+                if (Text(rule, "outboundTag", out var target) && dropped.Contains(target)) rule["outboundTag"] = pinnedTag;
+            pinnedConfig = root.ToJsonString();
+            pinnedLeg = matches[0].descriptor;
+            return true;
+        }
     }
 }

@@ -31,4 +31,7 @@ internal record DeviceItem
 
     [JsonPropertyName("isCurrentDevice")]
     public bool IsCurrentDevice { get; init; }
+
+    [JsonPropertyName("online")]
+    public bool Online { get; init; }
 }
