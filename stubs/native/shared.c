@@ -255,7 +255,7 @@ typedef struct {
     token_storage *tokens;
     settings_storage *settings;
     device_info *device;
-    char state[24], message[160];
+    char state[32], message[160];
 } login;
 
 typedef struct { int kind; home *home; int loaded; } plans;

@@ -1,0 +1,75 @@
+using ZalvoLio.App.Interop;
+using ZalvoLio.App.Interop.Dto;
+using Xunit;
+
+namespace ZalvoLio.Tests;
+
+/// <summary>Job 2: sign-in, registration, password reset and sign-out through the core.</summary>
+public class SignInTests
+{
+    [Fact]
+    public void SigningInSavesTokensThroughTheRegisteredStorageAndSignOutClearsThem()
+    {
+        using var core = new CoreHarness();
+        using var login = core.CreateLogin();
+        Assert.Equal(0, SharedNative.shared_has_access_token(core.TokenStorage));
+
+        login.Login("alice", "secret");
+
+        Assert.IsType<LoginUiState.Success>(login.GetUiState());
+        Assert.StartsWith("local-access:alice:", core.Tokens["access"]);
+        Assert.Equal(1, SharedNative.shared_has_access_token(core.TokenStorage));
+        NativeError.CallVoid(() => SharedNative.shared_logout(core.TokenStorage));
+        Assert.Equal(0, SharedNative.shared_has_access_token(core.TokenStorage));
+    }
+
+    [Fact]
+    public void InvalidInputEndsInAnErrorStateWithoutTokens()
+    {
+        using var core = new CoreHarness();
+        using var login = core.CreateLogin();
+        login.Login("alice", "");
+        Assert.IsType<LoginUiState.Error>(login.GetUiState());
+        login.Register("not-an-email", "longenough");
+        Assert.Equal("Enter a valid e-mail address.", Assert.IsType<LoginUiState.Error>(login.GetUiState()).Message);
+        Assert.Empty(core.Tokens);
+        login.RequestPasswordReset("alice@example.com");
+        Assert.IsType<LoginUiState.PasswordResetLinkSent>(login.GetUiState());
+        login.ResetState();
+        Assert.IsType<LoginUiState.Idle>(login.GetUiState());
+    }
+
+    [Fact]
+    public void GoogleAndTelegramSignInGoThroughTheCore()
+    {
+        using var core = new CoreHarness();
+        using var login = core.CreateLogin();
+        string? opened = null;
+        SharedNative.OpenUrlCallback open = url => opened = System.Runtime.InteropServices.Marshal.PtrToStringUTF8(url);
+        NativeError.CallVoid(() => SharedNative.shared_login_via_telegram(login.Handle,
+            System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(open)));
+        Assert.StartsWith("https://t.me/", opened);
+        Assert.IsType<LoginUiState.WaitingForTelegram>(login.GetUiState());
+        login.StopTelegramAuth();
+        NativeError.CallVoid(() => SharedNative.shared_login_via_google(login.Handle, "id-token"));
+        Assert.IsType<LoginUiState.Success>(login.GetUiState());
+        GC.KeepAlive(open);
+    }
+
+    [Fact]
+    public Task GoogleSignInWithoutTheEmbeddedClientReportsUnavailable() =>
+        Assert.ThrowsAsync<InvalidOperationException>(() => ZalvoLio.App.Services.GoogleSignIn.StartAsync(CancellationToken.None));
+
+    [Theory]
+    [InlineData("{\"type\":\"waiting_for_device_code\"}", typeof(LoginUiState.WaitingForDeviceCode))]
+    [InlineData("{\"message\":\"m\",\"type\":\"error\"}", typeof(LoginUiState.Error))]
+    public void LoginStateConverterReadsTheDiscriminatorAnywhere(string json, Type expected) =>
+        Assert.IsType(expected, System.Text.Json.JsonSerializer.Deserialize<LoginUiState>(json));
+
+    [Fact]
+    public void LoginStateConverterRejectsAMissingOrUnknownDiscriminator()
+    {
+        Assert.Throws<System.Text.Json.JsonException>(() => System.Text.Json.JsonSerializer.Deserialize<LoginUiState>("{}"));
+        Assert.Throws<System.Text.Json.JsonException>(() => System.Text.Json.JsonSerializer.Deserialize<LoginUiState>("{\"type\":\"new\"}"));
+    }
+}
