@@ -3,7 +3,12 @@ using Xunit;
 
 namespace ZalvoLio.Tests;
 
-/// <summary>Job 1 and job 10: Main's choice between a command-line mode and the UI.</summary>
+/// <summary>
+/// Job 1 and job 10: Main's choice between a command-line mode and the UI. The leak mode measures
+/// the process's memory, so nothing else runs beside it.
+/// </summary>
+[CollectionDefinition(nameof(StartTests), DisableParallelization = true)]
+[Collection(nameof(StartTests))]
 public class StartTests
 {
     [Theory]
