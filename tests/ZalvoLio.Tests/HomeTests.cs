@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using ZalvoLio.App.Interop;
 using ZalvoLio.App.Interop.Dto;
 using ZalvoLio.App.Services;
@@ -118,6 +117,5 @@ public class HomeTests
         Assert.Throws<OverflowException>(() => FerriteNative.Stop(long.MaxValue));
         Assert.Equal(-1, FerriteNative.GetOutboundLatency("outbound-de"));
         Assert.Equal(FerriteNative.SetRouteNonVless, FerriteNative.SetRoute("direct", "de", 1));
-        Marshal.PtrToStringUTF8(0);
     }
 }
