@@ -343,7 +343,7 @@ static char *read_access_token(token_storage *t, int *status)
 static int save_tokens(token_storage *t, const char *access, const char *refresh)
 {
     if (t->coordinated) {
-        i64 session = ((lock_acquire_fn)t->acquire)("session", 1);
+        i64 session = ((lock_acquire_fn)t->acquire)("tokens", 1);
         if (session < 0) return fail("The session lock is unavailable.");
         int rc = ((checked_save_fn)t->save)(access, refresh);
         if (rc == 0) ((checked_write_fn)t->write_state)("session_state", "signed_in");
@@ -372,7 +372,7 @@ EXPORT int shared_logout(token_storage *t)
     int rc = 0;
     if (!is_kind(t, TOKENS)) rc = fail("Invalid token storage handle.");
     else if (t->coordinated) {
-        i64 session = ((lock_acquire_fn)t->acquire)("session", 1);
+        i64 session = ((lock_acquire_fn)t->acquire)("tokens", 1);
         rc = ((checked_clear_fn)t->clear)() < 0 ? fail("Tokens could not be cleared.") : 0;
         if (rc == 0) ((checked_write_fn)t->write_state)("session_state", "signed_out");
         if (session >= 0) ((lock_release_fn)t->release)(session);

@@ -18,7 +18,7 @@ public class AccountTests
     public void ProfileDevicesInvoicesAndReferralsComeFromTheCoreInTheirShapes()
     {
         using var core = new CoreHarness();
-        core.Tokens["access"] = "local-access:alice:1";
+        core.SignIn("alice");
         using var home = core.CreateHome();
         NativeError.CallVoid(() => SharedNative.shared_update_profile(home.Handle, "alice@example.com", "Alice", "A"));
         var account = JsonFlowObserver<AccountState>.Snapshot(() => SharedNative.shared_get_account_state(home.Handle))!;

@@ -16,7 +16,7 @@ public class ConnectTests
     public void TheCoreStartsTheVpnWithAConfigForTheSelectedDestination()
     {
         using var core = new CoreHarness();
-        core.Tokens["access"] = "local-access:alice:1";
+        core.SignIn("alice");
         using var home = core.CreateHome();
         home.SetDestinationCountry("NL");
 

@@ -11,7 +11,7 @@ namespace ZalvoLio.Tests;
 internal sealed class CoreHarness : IDisposable
 {
     private readonly List<GCHandle> _keep = [];
-    public readonly Dictionary<string, string> Tokens = new();
+    public readonly WindowsCredentialFileStore Credentials;
     public readonly Dictionary<string, string> Settings = new();
     public readonly List<(string Config, string Email, string Links)> VpnStarts = [];
     public readonly List<string> ProbedOutbounds = [];
@@ -24,15 +24,27 @@ internal sealed class CoreHarness : IDisposable
 
     public CoreHarness()
     {
-        TokenStorage = SharedNative.shared_create_token_storage(
-            Keep(new SharedNative.SaveTokensCallback((a, r) =>
+        // The coordinated storage over the app's credential file store, with a reversible
+        // stand-in for DPAPI.
+        Credentials = new WindowsCredentialFileStore(Directory.CreateTempSubdirectory().FullName,
+            data => data.Reverse().ToArray(), data => data.Reverse().ToArray());
+        TokenStorage = SharedNative.shared_create_coordinated_token_storage(
+            Keep(new SharedNative.CheckedSaveTokensCallback((a, r) =>
             {
-                Tokens["access"] = Marshal.PtrToStringUTF8(a)!;
-                Tokens["refresh"] = Marshal.PtrToStringUTF8(r)!;
+                Credentials.Save(Marshal.PtrToStringUTF8(a)!, Marshal.PtrToStringUTF8(r)!);
+                return 0;
             })),
-            Keep(new SharedNative.GetTokenCallback(() => Tokens.TryGetValue("access", out var v) ? Marshal.StringToCoTaskMemUTF8(v) : 0)),
-            Keep(new SharedNative.GetTokenCallback(() => Tokens.TryGetValue("refresh", out var v) ? Marshal.StringToCoTaskMemUTF8(v) : 0)),
-            Keep(new SharedNative.ClearTokensCallback(Tokens.Clear)));
+            Keep(new SharedNative.CheckedGetTokenCallback((out nint value) => Read("access", out value))),
+            Keep(new SharedNative.CheckedGetTokenCallback((out nint value) => Read("refresh", out value))),
+            Keep(new SharedNative.CheckedClearTokensCallback(() => { Credentials.Clear(); return 0; })),
+            Keep(new SharedNative.CheckedSettingsReadCallback((nint key, out nint value) =>
+            {
+                value = Settings.TryGetValue(Marshal.PtrToStringUTF8(key)!, out var text) ? Marshal.StringToCoTaskMemUTF8(text) : 0;
+                return value == 0 ? 0 : 1;
+            })),
+            Keep(new SharedNative.CheckedSettingsWriteCallback((k, v) => { Settings[Marshal.PtrToStringUTF8(k)!] = Marshal.PtrToStringUTF8(v)!; return 0; })),
+            Keep(new SharedNative.SessionLockAcquireCallback((name, blocking) => Credentials.Acquire(Marshal.PtrToStringUTF8(name)!, blocking != 0))),
+            Keep(new SharedNative.SessionLockReleaseCallback(handle => { Credentials.Release(handle); return 0; })));
         SettingsStorage = SharedNative.shared_create_settings_storage(
             Keep(new SharedNative.SettingsGetStringCallback(k => Settings.TryGetValue(Marshal.PtrToStringUTF8(k)!, out var v) ? Marshal.StringToCoTaskMemUTF8(v) : 0)),
             Keep(new SharedNative.SettingsPutStringCallback((k, v) => Settings[Marshal.PtrToStringUTF8(k)!] = Marshal.PtrToStringUTF8(v)!)),
@@ -58,6 +70,16 @@ internal sealed class CoreHarness : IDisposable
     public LoginViewModelHandle CreateLogin() =>
         LoginViewModelHandle.Create(TokenStorage, SettingsStorage, Device.Handle);
 
+    /// <summary>Signs a user in as the core does, by storing its local tokens.</summary>
+    public void SignIn(string user) => Credentials.Save($"local-access:{user}:1", $"local-refresh:{user}:1");
+
+    private int Read(string name, out nint value)
+    {
+        var text = Credentials.Read(name);
+        value = text is null ? 0 : Marshal.StringToCoTaskMemUTF8(text);
+        return text is null ? 0 : 1;
+    }
+
     private nint Keep(Delegate callback)
     {
         _keep.Add(GCHandle.Alloc(callback));
@@ -70,6 +92,7 @@ internal sealed class CoreHarness : IDisposable
         SharedNative.shared_dispose_handle(SettingsStorage);
         SharedNative.shared_dispose_handle(TokenStorage);
         Device.Dispose();
+        Credentials.Dispose();
         foreach (var handle in _keep) handle.Free();
     }
 }

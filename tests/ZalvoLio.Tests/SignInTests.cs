@@ -17,7 +17,8 @@ public class SignInTests
         login.Login("alice", "secret");
 
         Assert.IsType<LoginUiState.Success>(login.GetUiState());
-        Assert.StartsWith("local-access:alice:", core.Tokens["access"]);
+        Assert.StartsWith("local-access:alice:", core.Credentials.Read("access"));
+        Assert.Equal("signed_in", core.Settings["session_state"]);
         Assert.Equal(1, SharedNative.shared_has_access_token(core.TokenStorage));
         NativeError.CallVoid(() => SharedNative.shared_logout(core.TokenStorage));
         Assert.Equal(0, SharedNative.shared_has_access_token(core.TokenStorage));
@@ -32,7 +33,7 @@ public class SignInTests
         Assert.IsType<LoginUiState.Error>(login.GetUiState());
         login.Register("not-an-email", "longenough");
         Assert.Equal("Enter a valid e-mail address.", Assert.IsType<LoginUiState.Error>(login.GetUiState()).Message);
-        Assert.Empty(core.Tokens);
+        Assert.Null(core.Credentials.Read("access"));
         login.RequestPasswordReset("alice@example.com");
         Assert.IsType<LoginUiState.PasswordResetLinkSent>(login.GetUiState());
         login.ResetState();
