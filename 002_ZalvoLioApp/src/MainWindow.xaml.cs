@@ -49,6 +49,10 @@ public sealed partial class MainWindow : Window
         _home = HomeViewModelHandle.Create(_tokens.Handle, _settings.Handle, _device.Handle, _coreVpn.Handle);
         ApplyTheme(ThemeManager.Read(_settings));
         Closed += OnClosed;
+        Activated += (_, e) =>
+        {
+            if (e.WindowActivationState != WindowActivationState.Deactivated) _plansPage?.RefreshInBackground();
+        };
         _ = StartApiBootstrapAsync();
         StartQa();
         if (_tokens.HasTokens()) ShowMain(); else ShowLogin();

@@ -199,6 +199,24 @@ public sealed class HelperTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TheLogExportCarriesTheHelpersLogsFromItsDiagnosticsPipe()
+    {
+        var logs = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(logs, "ferrite.log"), "engine up\n");
+        File.WriteAllText(Path.Combine(logs, "helper.log"), "helper up\n");
+        var server = new HelperServer(_pipe, _ => true, () => _host, (_, _) => Task.CompletedTask, _ => { });
+        var serving = Task.Run(() => server.ServeDiagnosticsAsync(logs, _stop.Token));
+
+        var bundle = await LogExporter.ToBytesAsync();
+
+        Assert.Equal("complete", bundle.NativeDiagnosticsStatus);
+        Assert.Contains("helper-ferrite.log", bundle.FileNames);
+        Assert.Contains("helper-helper.log", bundle.FileNames);
+        _stop.Cancel();
+        await serving.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task WithoutAHelperTheClientReportsItNotRunning()
     {
         using var client = new HelperClient("zalvolio-test-absent-" + Guid.NewGuid().ToString("N"));

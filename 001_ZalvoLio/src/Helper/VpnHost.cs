@@ -15,6 +15,7 @@ internal sealed class VpnHost : IVpnHost
     private KillSwitch? _killSwitch;
     private NetworkHardening? _hardening;
     private string _healthTags = "[]";
+    private Dictionary<string, FerriteConfigHelper.VlessTransportShape> _shapes = new();
 
     public VpnHost(Action<string> log) => _log = log;
 
@@ -35,6 +36,8 @@ internal sealed class VpnHost : IVpnHost
             if (_manager.State != VpnConnectionState.Connected)
                 throw new InvalidOperationException("The VPN engine could not start.");
             _healthTags = FerriteConfigHelper.ExtractUserHealthTags(config);
+            _shapes = FerriteConfigHelper.ExtractUserTransportShapes(config);
+            _log(FerriteConfigHelper.SummarizeVlessTransportShapes(config, _shapes.Count));
 
             phase("applying_killswitch");
             _killSwitch = new KillSwitch();
@@ -59,12 +62,17 @@ internal sealed class VpnHost : IVpnHost
     public async Task DisconnectAsync()
     {
         var failures = new List<Exception>();
+        if (IsConnected)
+            _log(FerriteConfigHelper.SummarizeProbeHealth(_shapes, FerriteNative.IsOutboundHealthy, FerriteNative.GetOutboundLatency));
         // Hardening and the kill switch come off before the engine and routes, the reverse of
         // the order they were applied in.
         try { _hardening?.Dispose(); } catch (Exception ex) { failures.Add(ex); }
         try { _killSwitch?.Dispose(); } catch (Exception ex) { failures.Add(ex); }
         try { if (_manager is not null) await _manager.DisconnectAsync(); } catch (Exception ex) { failures.Add(ex); }
         _manager?.Dispose();
+        // Every journal must be gone once the session is undone; a record left means the
+        // network is not back to how it was.
+        try { WindowsNetworkState.ConfirmRestored(WindowsNetworkState.DirectoryPath); } catch (Exception ex) { failures.Add(ex); }
         _hardening = null;
         _killSwitch = null;
         _manager = null;
@@ -75,13 +83,13 @@ internal sealed class VpnHost : IVpnHost
 
     public int QueryHealth() => IsConnected ? FerriteNative.GetConnectionHealth(_healthTags) : -1;
 
-    public int DropPools() => FerriteNative.DropPools();
+    public int DropPools() => _manager?.DropPools() ?? FerriteNative.DropPools();
 
     public double Probe(string outboundJson, string url, int timeoutMs) =>
         FerriteNative.ProbeOutbound(outboundJson, url, timeoutMs);
 
     public int SetRoute(string outboundTag, string? country, int hops) =>
-        FerriteNative.SetRoute(outboundTag, country ?? "", hops);
+        _manager?.SetRoute(outboundTag, country ?? "", hops) ?? FerriteNative.SetRoute(outboundTag, country ?? "", hops);
 
     public void Dispose()
     {
