@@ -259,7 +259,7 @@ typedef struct {
     token_storage *tokens;
     settings_storage *settings;
     device_info *device;
-    char state[32], message[160];
+    char state[32], message[160], telegram_code[16];
 } login;
 
 typedef struct { int kind; home *home; int loaded; } plans;
@@ -1545,17 +1545,26 @@ EXPORT int shared_login_via_google(login *l, const char *id_token)
     return rc;
 }
 
-EXPORT int shared_prepare_telegram_code(login *l) { LOGIN_CALL(l); set_login(l, "waiting_for_device_code", NULL); unlock(); return 0; }
+/* Prepares the one-time code the bot link carries; the sign-in state does not change. */
+EXPORT int shared_prepare_telegram_code(login *l)
+{
+    LOGIN_CALL(l);
+    snprintf(l->telegram_code, sizeof l->telegram_code, "%08x", (unsigned)(++g_counter * 2654435761u));
+    unlock();
+    return 0;
+}
 
 EXPORT int shared_stop_telegram_auth(login *l) { LOGIN_CALL(l); set_login(l, "idle", NULL); unlock(); return 0; }
 
-/* Opens the bot link through the app; the sign-in then waits for the bot's confirmation. */
+/* Opens the bot link through the app; the sign-in then waits for the bot's confirmation, which
+ * only the service could give. */
 EXPORT int shared_login_via_telegram(login *l, void *open_url)
 {
     LOGIN_CALL(l);
     if (!open_url) { unlock(); return fail("A URL callback is required."); }
     char url[96];
-    snprintf(url, sizeof url, "https://t.me/ZalvoLioBot?start=login-%d", ++g_counter);
+    if (!l->telegram_code[0]) shared_prepare_telegram_code(l);
+    snprintf(url, sizeof url, "tg://resolve?domain=zalvoliobot&start=%s", l->telegram_code);
     set_login(l, "waiting_for_telegram", NULL);
     ((open_url_fn)open_url)(url);
     unlock();

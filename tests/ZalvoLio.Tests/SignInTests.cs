@@ -45,11 +45,13 @@ public class SignInTests
     {
         using var core = new CoreHarness();
         using var login = core.CreateLogin();
+        login.PrepareTelegramCode();
+        Assert.IsType<LoginUiState.Idle>(login.GetUiState());
         string? opened = null;
         SharedNative.OpenUrlCallback open = url => opened = System.Runtime.InteropServices.Marshal.PtrToStringUTF8(url);
         NativeError.CallVoid(() => SharedNative.shared_login_via_telegram(login.Handle,
             System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(open)));
-        Assert.StartsWith("https://t.me/", opened);
+        Assert.StartsWith("tg://resolve?domain=zalvoliobot&start=", opened);
         Assert.IsType<LoginUiState.WaitingForTelegram>(login.GetUiState());
         login.StopTelegramAuth();
         NativeError.CallVoid(() => SharedNative.shared_login_via_google(login.Handle, "id-token"));
