@@ -498,7 +498,7 @@ static char *home_json(home *h)
     add(&b, "{\"vpnState\":%d,\"userBalance\":\"0.00\",\"destinationCountries\":[", h->vpn_state);
     for (int i = 0; i < DESTINATION_COUNT; i++) add(&b, "%s\"%s\"", i ? "," : "", DESTINATIONS[i]);
     add(&b, "],\"selectedDestination\":");
-    add_string(&b, h->selected);
+    add_string(&b, h->selected[0] ? h->selected : NULL);
     add(&b, ",\"latencies\":{");
     for (int i = 0, n = 0; i < DESTINATION_COUNT; i++)
         if (h->latency[i] >= 0) add(&b, "%s\"outbound-%s\":%lld", n++ ? "," : "", DESTINATIONS[i], h->latency[i]);
@@ -734,6 +734,7 @@ static home *create_home(token_storage *t, settings_storage *s, device_info *d, 
     for (int i = 0; i < 8; i++) h->latency[i] = h->destination_latency[i] = -1;
     if (!get_string(s, "selected_destination", h->selected, sizeof h->selected))
         snprintf(h->selected, sizeof h->selected, "%s", DESTINATIONS[0]);
+    if (strcmp(h->selected, "auto") == 0) h->selected[0] = 0;
     add_notification(h, "welcome", "Welcome", "Your account is ready.");
     h->session_generation = 1;
     h->next = g_homes;
@@ -815,10 +816,11 @@ static void lowercase(char *out, const char *in)
     *out = 0;
 }
 
-/* The VPN configuration for one destination: a SOCKS inbound on the managed port and one VLESS
- * outbound per destination, the selected one first. The server address is the "server_address"
- * setting, this machine when unset. */
-static char *build_config(home *h, const char *only, char **links)
+/* A VPN configuration: a SOCKS inbound on the managed port and a VLESS outbound for the one
+ * destination named, or for each when none is, tagged with the prefix ("outbound" for the user's
+ * connection, "fallback" for the API's). The server address is the "server_address" setting, this
+ * machine when unset. */
+static char *build_config(home *h, const char *only, const char *prefix, char **links)
 {
     char server[64] = "127.0.0.1", tag[16];
     get_string(h ? h->settings : NULL, "server_address", server, sizeof server);
@@ -832,12 +834,12 @@ static char *build_config(home *h, const char *only, char **links)
         if (only && strcmp(only, DESTINATIONS[i]) != 0) continue;
         lowercase(tag, DESTINATIONS[i]);
         add(&b, "%s{\"tag\":\"%s-%s\",\"protocol\":\"vless\",\"settings\":{\"vnext\":[{\"address\":",
-            n ? "," : "", only ? "outbound" : "fallback", tag);
+            n ? "," : "", prefix, tag);
         add_string(&b, server);
         add(&b, ",\"port\":443,\"users\":[{\"id\":");
         add_string(&b, uuid);
         add(&b, ",\"encryption\":\"none\"}]}]},\"streamSettings\":{\"network\":\"tcp\",\"security\":\"tls\"}}");
-        add(&l, "%s\"%s-%s\":\"vless://%s@%s:443?security=tls#%s\"", n ? "," : "", only ? "outbound" : "fallback",
+        add(&l, "%s\"%s-%s\":\"vless://%s@%s:443?security=tls#%s\"", n ? "," : "", prefix,
             tag, uuid, server, DESTINATIONS[i]);
         n++;
     }
@@ -847,13 +849,13 @@ static char *build_config(home *h, const char *only, char **links)
     return finish(&b);
 }
 
-EXPORT char *shared_create_windows_api_bootstrap_config(void) { return build_config(NULL, NULL, NULL); }
+EXPORT char *shared_create_windows_api_bootstrap_config(void) { return build_config(NULL, NULL, "fallback", NULL); }
 
 EXPORT char *shared_generate_windows_vpn_config(home *h)
 {
     if (!is_kind(h, HOME)) return fail_null("Invalid home view model handle.");
     lock();
-    char *config = build_config(h, h->selected, NULL);
+    char *config = build_config(h, h->selected[0] ? h->selected : NULL, "outbound", NULL);
     unlock();
     return config;
 }
@@ -863,7 +865,7 @@ EXPORT int shared_connect_vpn(home *h)
     HOME_CALL(h);
     if (!h->vpn) { unlock(); return fail("No VPN service is registered."); }
     char *links, *user = current_user(h);
-    char *config = build_config(h, h->selected, &links);
+    char *config = build_config(h, h->selected[0] ? h->selected : NULL, "outbound", &links);
     h->vpn_state = 1; /* Connecting */
     h->error[0] = 0;
     home_changed(h);
@@ -925,13 +927,14 @@ EXPORT int shared_set_api_proxy_ready(vpn_service *v, int ready)
     return 0;
 }
 
+/* A null or empty code picks the automatic route over every destination. */
 EXPORT int shared_set_destination_country(home *h, const char *code)
 {
     HOME_CALL(h);
-    int index = destination_index(code);
-    if (index < 0) { unlock(); return fail("Unknown destination."); }
-    snprintf(h->selected, sizeof h->selected, "%s", code);
-    put_string(h->settings, "selected_destination", code);
+    int automatic = !code || !*code;
+    if (!automatic && destination_index(code) < 0) { unlock(); return fail("Unknown destination."); }
+    snprintf(h->selected, sizeof h->selected, "%s", automatic ? "" : code);
+    put_string(h->settings, "selected_destination", automatic ? "auto" : code);
     home_changed(h);
     unlock();
     return 0;
@@ -960,7 +963,7 @@ EXPORT int shared_refresh_account_summary(home *h)
 /* Probing asks the platform: each destination's outbound JSON goes through probeOutboundJson. */
 static void probe_all(home *h, int testing)
 {
-    char *config = build_config(h, NULL, NULL);
+    char *config = build_config(h, NULL, "fallback", NULL);
     if (testing) h->testing = 1; else h->probing = 1;
     home_changed(h);
     for (int i = 0; i < DESTINATION_COUNT; i++) {

@@ -26,6 +26,12 @@ public class HomeTests
         Assert.All(state.DestinationLatencies.Values, latency => Assert.Equal(42, latency));
         Assert.True(home.SupportsDestinationProbing);
         Assert.Equal("United States", CountryUtil.GetCountryName(state.SelectedDestination));
+
+        // No country is the automatic route: the connection carries every destination.
+        home.SetDestinationCountry(null);
+        Assert.Null(home.GetHomeState().SelectedDestination);
+        var config = NativeString.ReadAndFree(SharedNative.shared_generate_windows_vpn_config(home.Handle))!;
+        Assert.Equal(4, FerriteConfigHelper.ExtractUserHealthTags(config).Split(',').Length);
     }
 
     [Fact]
