@@ -63,6 +63,25 @@ public class SignInTests
     public Task GoogleSignInWithoutTheEmbeddedClientReportsUnavailable() =>
         Assert.ThrowsAsync<InvalidOperationException>(() => ZalvoLio.App.Services.GoogleSignIn.StartAsync(CancellationToken.None));
 
+    [Fact]
+    public void TheCryptoCallbacksRegisterWithTheCoreAndSignVerifiably()
+    {
+        ZalvoLio.App.Services.WindowsCrypto.Register();
+        using var rsa = System.Security.Cryptography.RSA.Create(2048);
+        var message = System.Runtime.InteropServices.Marshal.StringToCoTaskMemUTF8("device-proof");
+        var pem = System.Runtime.InteropServices.Marshal.StringToCoTaskMemUTF8(rsa.ExportPkcs8PrivateKeyPem());
+        var signature = ZalvoLio.App.Services.WindowsCrypto.OnRsaSign(message, pem);
+        var text = System.Runtime.InteropServices.Marshal.PtrToStringUTF8(signature)!;
+        ZalvoLio.App.Services.WindowsCrypto.FreeSignature(signature);
+        System.Runtime.InteropServices.Marshal.FreeCoTaskMem(message);
+        System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pem);
+
+        var bytes = Convert.FromBase64String(text.Replace('-', '+').Replace('_', '/').PadRight((text.Length + 3) / 4 * 4, '='));
+        Assert.True(rsa.VerifyData("device-proof"u8, bytes, System.Security.Cryptography.HashAlgorithmName.SHA256,
+            System.Security.Cryptography.RSASignaturePadding.Pkcs1));
+        Assert.Equal(0, ZalvoLio.App.Services.WindowsCrypto.OnRsaSign(0, 0));
+    }
+
     [Theory]
     [InlineData("{\"type\":\"waiting_for_device_code\"}", typeof(LoginUiState.WaitingForDeviceCode))]
     [InlineData("{\"message\":\"m\",\"type\":\"error\"}", typeof(LoginUiState.Error))]
