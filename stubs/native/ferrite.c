@@ -16,7 +16,6 @@
 
 typedef unsigned long long u64;
 
-static int g_next_handle = 1;
 static int g_running[64];
 static int g_tun_running;
 static u64 g_up, g_down;
@@ -39,7 +38,6 @@ static int start(const char *config, int tun)
         if (g_running[slot]) continue;
         g_running[slot] = tun ? 2 : 1;
         if (tun) g_tun_running++;
-        g_next_handle = slot + 1;
         return slot;
     }
     return -3;

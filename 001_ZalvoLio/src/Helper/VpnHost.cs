@@ -31,7 +31,6 @@ internal sealed class VpnHost : IVpnHost
             phase("spawning_xray");
             _manager = new VpnConnectionManager();
             _manager.LogMessage += _log;
-            _manager.StateChanged += _ => { };
             await _manager.ConnectAsync(config, serverIp);
             if (_manager.State != VpnConnectionState.Connected)
                 throw new InvalidOperationException("The VPN engine could not start.");
