@@ -621,10 +621,10 @@ namespace ZalvoLio.App.Services
             if (matches.Count != 1) return false;
             var pinned = matches[0].outbound;
             Text(pinned, "tag", out var pinnedTag);
-            var dropped = users.Where(outbound => outbound != pinned)
-                .Select(outbound => { Text(outbound, "tag", out var tag); return tag; })
+            var others = users.Where(outbound => outbound != pinned).ToList();
+            var dropped = others.Select(outbound => { Text(outbound, "tag", out var tag); return tag; })
                 .ToHashSet(StringComparer.Ordinal);
-            foreach (var outbound in users.Where(outbound => outbound != pinned)) outbounds!.Remove(outbound);
+            foreach (var outbound in others) outbounds!.Remove(outbound);
             foreach (var rule in ((root!["routing"] as JsonObject)?["rules"] as JsonArray ?? []).OfType<JsonObject>())
                 if (Text(rule, "outboundTag", out var target) && dropped.Contains(target)) rule["outboundTag"] = pinnedTag;
             pinnedConfig = root.ToJsonString();
