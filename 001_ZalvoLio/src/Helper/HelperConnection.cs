@@ -54,17 +54,9 @@ internal sealed class HelperConnection
         }
         finally
         {
-            await _lifecycle.WaitAsync(CancellationToken.None);
-            try
-            {
-                StopReporting();
-                _capture.StopOwned();
-                // The network is never left tunnelled for a client that is gone.
-                if (_session is not null || _host.IsConnected) await _host.DisconnectAsync();
-                _session = null;
-            }
+            // The network is never left tunnelled for a client that is gone.
+            try { await DisconnectAsync(onlyWhenActive: true); }
             catch (Exception ex) { _log("Restoring the network after the client left failed: " + ex.Message); }
-            finally { _lifecycle.Release(); }
         }
     }
 
@@ -160,15 +152,16 @@ internal sealed class HelperConnection
         }
     }
 
-    private async Task DisconnectAsync()
+    private async Task DisconnectAsync(bool onlyWhenActive = false)
     {
         await _lifecycle.WaitAsync();
         try
         {
             StopReporting();
             _capture.StopOwned();
+            var active = _session is not null || _host.IsConnected;
             _session = null;
-            await _host.DisconnectAsync();
+            if (active || !onlyWhenActive) await _host.DisconnectAsync();
         }
         finally { _lifecycle.Release(); }
     }
