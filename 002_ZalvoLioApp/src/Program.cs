@@ -34,6 +34,9 @@ public static class Program
     [DllImport("kernel32.dll")]
     private static extern bool AttachConsole(int processId);
 
+    [DllImport("ole32.dll")]
+    private static extern int CoWaitForMultipleObjects(uint flags, uint timeout, uint count, IntPtr[] handles, out uint index);
+
     [STAThread]
     public static int Main(string[] args)
     {
@@ -43,6 +46,7 @@ public static class Program
             return mode();
         }
         Qa = ReadQaOptions(args);
+        if (OperatingSystem.IsWindows() && (Qa.FlowCapture || Qa.CdnChecksumLeg != null)) AttachConsole(-1);
         StartUi();
         return 0;
     }
@@ -81,8 +85,11 @@ public static class Program
         var instance = AppInstance.FindOrRegisterForKey(InstanceKey);
         if (!instance.IsCurrent)
         {
-            instance.RedirectActivationToAsync(AppInstance.GetCurrent().GetActivatedEventArgs())
-                .AsTask().GetAwaiter().GetResult();
+            // The redirect runs on another thread; the STA waits without blocking its messages.
+            var activation = AppInstance.GetCurrent().GetActivatedEventArgs();
+            using var redirected = new ManualResetEvent(false);
+            Task.Run(() => { instance.RedirectActivationToAsync(activation).AsTask().Wait(); redirected.Set(); });
+            CoWaitForMultipleObjects(0, uint.MaxValue, 1, [redirected.SafeWaitHandle.DangerousGetHandle()], out _);
             return;
         }
         Application.Start(_ =>

@@ -38,7 +38,7 @@ internal sealed class WintunAdapter : IDisposable
     private static extern bool FreeLibrary(IntPtr hModule);
 
     // ── WinTun delegate signatures (from wintun.dll exports) ──
-    [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+    [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
     private delegate IntPtr WintunCreateAdapterFunc([MarshalAs(UnmanagedType.LPWStr)] string name, [MarshalAs(UnmanagedType.LPWStr)] string tunnelType, ref Guid requestedGuid);
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
@@ -47,7 +47,7 @@ internal sealed class WintunAdapter : IDisposable
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     private delegate void WintunCloseAdapterFunc(IntPtr adapter);
 
-    [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+    [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
     private delegate IntPtr WintunStartSessionFunc(IntPtr adapter, uint capacity);
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
