@@ -20,7 +20,6 @@ static int g_running[64];
 static int g_tun_running;
 static u64 g_up, g_down;
 static int g_capture_active, g_capture_stopped, g_capture_serial;
-static char g_route_tag[128], g_route_country[16];
 
 static char *dup_string(const char *value)
 {
@@ -77,11 +76,8 @@ EXPORT int zalvolio_simple_drop_pools(void) { return 0; }
 /* The route names a VLESS outbound tag; anything else answers the non-VLESS sentinel. */
 EXPORT int zalvolio_simple_set_route(const char *tag, const char *country, unsigned int hops)
 {
-    (void)hops;
-    if (!tag || (strncmp(tag, "outbound-", 9) != 0 && strncmp(tag, "fallback-", 9) != 0)) return -2;
-    snprintf(g_route_tag, sizeof g_route_tag, "%s", tag);
-    snprintf(g_route_country, sizeof g_route_country, "%s", country ? country : "");
-    return 0;
+    (void)country; (void)hops;
+    return tag && (strncmp(tag, "outbound-", 9) == 0 || strncmp(tag, "fallback-", 9) == 0) ? 0 : -2;
 }
 
 /* No network here: an outbound is never measured. */
@@ -101,8 +97,6 @@ EXPORT int zalvolio_simple_get_connection_health(const char *tags) { (void)tags;
 EXPORT u64 zalvolio_get_uplink_bytes(void) { return g_up; }
 
 EXPORT u64 zalvolio_get_downlink_bytes(void) { return g_down; }
-
-EXPORT const char *zalvolio_simple_version(void) { return "ferrite-stand-in 1.0"; }
 
 /* Capture: -1 without a TUN engine, -2 while a capture is already active. */
 EXPORT int zalvolio_transport_capture_start(void)

@@ -9,7 +9,8 @@
  *     shared_cancel_observation;
  *   - a failed call leaves a last-error string;
  *   - the callbacks the app registers (token storage, settings storage, device info, core VPN
- *     service, crypto) are called where the core would call them.
+ *     service) are called where the core would call them; the crypto callbacks are accepted
+ *     but unused, since no data here is encrypted.
  * There is no backend: sign-in accepts any non-empty credentials and issues a local token, the
  * destinations are a fixed local list, and billing always answers unpaid.
  */
@@ -64,7 +65,6 @@ typedef long long i64;
 typedef int (*checked_save_fn)(const char *access, const char *refresh);
 typedef int (*checked_get_fn)(char **value);
 typedef int (*checked_clear_fn)(void);
-typedef int (*checked_read_fn)(const char *key, char **value);
 typedef int (*checked_write_fn)(const char *key, const char *value);
 typedef i64 (*lock_acquire_fn)(const char *name, int blocking);
 typedef int (*lock_release_fn)(i64 handle);
@@ -79,18 +79,10 @@ typedef char *(*device_string_fn)(void);
 typedef void (*start_vpn_fn)(const char *config, const char *email, int socks_port, const char *links);
 typedef void (*stop_vpn_fn)(void);
 typedef int (*int_fn)(void);
-typedef void (*start_proxy_fn)(const char *config, int socks_port, const char *links);
-typedef int (*find_port_fn)(int base_port);
-typedef i64 (*ping_fn)(const char *tag, const char *url, int timeout_ms, int api_port);
-typedef void (*set_routes_fn)(const char *routes, int api_port, int hops);
 typedef i64 (*probe_json_fn)(const char *outbound, const char *url, int timeout_ms);
 typedef void (*json_callback)(char *json);
 typedef void (*int_callback)(int value);
 typedef void (*open_url_fn)(const char *url);
-typedef char *(*aes_fn)(const char *encrypted);
-typedef char *(*rsa_fn)(const char *encrypted, const char *pem);
-typedef char *(*sign_fn)(const char *message, const char *pem);
-typedef void (*sign_free_fn)(char *signature);
 
 /* ── Errors and strings ─────────────────────────────────────────────────────────────────── */
 static THREAD_LOCAL char g_error[512];
@@ -162,8 +154,6 @@ EXPORT char *shared_get_last_error(void)
 
 EXPORT void shared_gc_collect(void) { }
 
-EXPORT char *shared_get_app_version(void) { return dup_string("1.0.0"); }
-
 EXPORT char *shared_get_platform(void) { return dup_string("windows"); }
 
 /* Masks e-mail addresses and bearer tokens before logs leave the machine. */
@@ -202,40 +192,35 @@ enum kind { TOKENS = 0x5a10, SETTINGS, DEVICE, VPN, HOME, LOGIN, PLANS, OBSERVAT
 
 typedef struct {
     int kind, coordinated;
-    void *save, *access, *refresh, *clear, *read_state, *write_state, *acquire, *release;
+    void *save, *access, *clear, *write_state, *acquire, *release;
 } token_storage;
 
 typedef struct { int kind; void *get_string, *put_string, *get_bool, *put_bool; } settings_storage;
 
-typedef struct { int kind; void *platform, *name, *uuid; char *app_version, *os_version; } device_info;
+typedef struct { int kind; void *platform, *name, *uuid; } device_info;
 
-typedef struct {
-    int kind;
-    void *start_vpn, *stop_vpn, *is_running, *start_proxy, *find_port, *platform, *supports_tun,
-        *socks_port, *ping, *set_routes, *probe_json;
-    int api_proxy_ready;
-} vpn_service;
+typedef struct { int kind; void *start_vpn, *stop_vpn, *is_running, *probe_json; } vpn_service;
 
 #define MAX_ITEMS 32
 
 typedef struct { char id[40], title[80], body[160], created[32], read_at[32]; } notification;
-typedef struct { char id[40], amount[16], currency[8], method[16], status[16], link[160], created[32]; } invoice;
-typedef struct { char key[24], summary[120], description[400], status[24], created[32]; int log_attached; } ticket;
+typedef struct { char amount[16], currency[8], method[16], status[16], link[160], created[32]; } invoice;
+typedef struct { char key[24], summary[120], description[400], status[24], created[32]; } ticket;
 typedef struct { char key[24], author[64], author_kind[16], body[400], created[32]; } comment;
 
 typedef struct home {
-    int kind, test;
+    int kind;
     token_storage *tokens;
     settings_storage *settings;
     device_info *device;
     vpn_service *vpn;
     int vpn_state, probing, reloading, testing, reachability;
     char selected[8];
-    i64 up, down, latency[8], destination_latency[8];
+    i64 latency[8], destination_latency[8];
     char error[160];
-    int conflict, conflict_confirming;
+    int conflict;
     i64 session_generation;
-    notification notifications[MAX_ITEMS]; int notification_count, notifications_loaded;
+    notification notifications[MAX_ITEMS]; int notification_count;
     char marking_read[40];
     invoice invoices[MAX_ITEMS]; int invoice_count;
     char referral_links[MAX_ITEMS][40]; int referral_count, referral_loaded;
@@ -245,7 +230,7 @@ typedef struct home {
     char last_ticket[24], ticket_error[160];
     int password_changed;
     char account_message[160];
-    char first_name[40], last_name[40], profile_email[80];
+    char profile_email[80];
     char billing_country[8];
     i64 billing_preparation, billing_request;
     int billing_loaded;
@@ -257,12 +242,10 @@ typedef struct home {
 typedef struct {
     int kind;
     token_storage *tokens;
-    settings_storage *settings;
-    device_info *device;
     char state[32], message[160], telegram_code[16];
 } login;
 
-typedef struct { int kind; home *home; int loaded; } plans;
+typedef struct { int kind; int loaded; } plans;
 
 enum stream { VPN_STATE, HOME_STATE, LOGIN_STATE, SETTINGS_STATE, ACCOUNT_STATE, NOTIFICATIONS_STATE,
     BILLING_STATE, UPDATE_STATE, PLANS_STATE };
@@ -275,7 +258,6 @@ typedef struct observation {
 
 static home *g_homes;
 static observation *g_observations;
-static void *g_aes, *g_rsa, *g_sign, *g_sign_free;
 static int g_counter;
 
 static const char *const DESTINATIONS[] = { "DE", "NL", "US", "JP" };
@@ -303,14 +285,6 @@ static void stamp(char *out, size_t size)
 }
 
 /* ── Registered storages and device info ────────────────────────────────────────────────── */
-EXPORT void *shared_create_token_storage(void *save, void *access, void *refresh, void *clear)
-{
-    if (!save || !access || !refresh || !clear) return fail_null("Token storage callbacks are required.");
-    token_storage *t = new_handle(sizeof *t, TOKENS);
-    t->save = save; t->access = access; t->refresh = refresh; t->clear = clear;
-    return t;
-}
-
 EXPORT void *shared_create_coordinated_token_storage(void *save, void *access, void *refresh, void *clear,
     void *read_state, void *write_state, void *acquire, void *release)
 {
@@ -318,8 +292,8 @@ EXPORT void *shared_create_coordinated_token_storage(void *save, void *access, v
         return fail_null("Token storage callbacks are required.");
     token_storage *t = new_handle(sizeof *t, TOKENS);
     t->coordinated = 1;
-    t->save = save; t->access = access; t->refresh = refresh; t->clear = clear;
-    t->read_state = read_state; t->write_state = write_state; t->acquire = acquire; t->release = release;
+    t->save = save; t->access = access; t->clear = clear;
+    t->write_state = write_state; t->acquire = acquire; t->release = release;
     return t;
 }
 
@@ -415,22 +389,13 @@ static void put_string(settings_storage *s, const char *key, const char *value)
     if (s) ((settings_put_string_fn)s->put_string)(key, value);
 }
 
-EXPORT void *shared_create_device_info(void *platform, void *name, void *uuid)
-{
-    if (!platform || !name || !uuid) return fail_null("Device info callbacks are required.");
-    device_info *d = new_handle(sizeof *d, DEVICE);
-    d->platform = platform; d->name = name; d->uuid = uuid;
-    return d;
-}
-
 EXPORT void *shared_create_device_info_with_versions(void *platform, void *name, void *uuid,
     const char *app_version, const char *os_version)
 {
-    device_info *d = shared_create_device_info(platform, name, uuid);
-    if (d) {
-        d->app_version = app_version ? dup_string(app_version) : NULL;
-        d->os_version = os_version ? dup_string(os_version) : NULL;
-    }
+    (void)app_version; (void)os_version;
+    if (!platform || !name || !uuid) return fail_null("Device info callbacks are required.");
+    device_info *d = new_handle(sizeof *d, DEVICE);
+    d->platform = platform; d->name = name; d->uuid = uuid;
     return d;
 }
 
@@ -442,13 +407,11 @@ static const char *device_string(device_info *d, int which)
     return value ? value : "";
 }
 
-EXPORT int shared_set_aes_decryptor(void *fn) { g_aes = fn; return 0; }
-EXPORT int shared_set_rsa_decryptor(void *fn) { g_rsa = fn; return 0; }
+EXPORT int shared_set_aes_decryptor(void *fn) { (void)fn; return 0; }
+EXPORT int shared_set_rsa_decryptor(void *fn) { (void)fn; return 0; }
 EXPORT int shared_set_rsa_signer(void *sign, void *free_fn)
 {
-    if (!sign || !free_fn) return fail("Signer and free function are required.");
-    g_sign = sign; g_sign_free = free_fn;
-    return 0;
+    return !sign || !free_fn ? fail("Signer and free function are required.") : 0;
 }
 
 /* ── Core VPN service ───────────────────────────────────────────────────────────────────── */
@@ -460,9 +423,7 @@ EXPORT void *shared_create_core_vpn_service(void *start_vpn, void *stop_vpn, voi
         !socks_port || !ping || !set_routes || !probe_json)
         return fail_null("Every core VPN service callback is required.");
     vpn_service *v = new_handle(sizeof *v, VPN);
-    v->start_vpn = start_vpn; v->stop_vpn = stop_vpn; v->is_running = is_running; v->start_proxy = start_proxy;
-    v->find_port = find_port; v->platform = platform; v->supports_tun = supports_tun; v->socks_port = socks_port;
-    v->ping = ping; v->set_routes = set_routes; v->probe_json = probe_json;
+    v->start_vpn = start_vpn; v->stop_vpn = stop_vpn; v->is_running = is_running; v->probe_json = probe_json;
     return v;
 }
 
@@ -505,10 +466,10 @@ static char *home_json(home *h)
     add(&b, "},\"destinationLatencies\":{");
     for (int i = 0, n = 0; i < DESTINATION_COUNT; i++)
         if (h->destination_latency[i] >= 0) add(&b, "%s\"%s\":%lld", n++ ? "," : "", DESTINATIONS[i], h->destination_latency[i]);
-    add(&b, "},\"isProbingDestinations\":%s,\"isReloading\":%s,\"isTestingLatency\":%s,\"trafficUp\":%lld,"
-        "\"trafficDown\":%lld,\"unreadNotifications\":%d,\"errorMessage\":",
+    add(&b, "},\"isProbingDestinations\":%s,\"isReloading\":%s,\"isTestingLatency\":%s,\"trafficUp\":0,"
+        "\"trafficDown\":0,\"unreadNotifications\":%d,\"errorMessage\":",
         h->probing ? "true" : "false", h->reloading ? "true" : "false", h->testing ? "true" : "false",
-        h->up, h->down, unread_count(h));
+        unread_count(h));
     add_string(&b, h->error[0] ? h->error : NULL);
     add(&b, ",\"balanceDepleted\":false,\"reachability\":");
     add_string(&b, REACHABILITY[h->reachability]);
@@ -518,8 +479,7 @@ static char *home_json(home *h)
         add_string(&b, device_string(h->device, 2));
         add(&b, ",\"deviceName\":");
         add_string(&b, device_string(h->device, 1));
-        add(&b, ",\"sessionGeneration\":%lld,\"isConfirming\":%s}", h->session_generation,
-            h->conflict_confirming ? "true" : "false");
+        add(&b, ",\"sessionGeneration\":%lld,\"isConfirming\":false}", h->session_generation);
     } else add(&b, "null");
     add(&b, "}");
     return finish(&b);
@@ -694,7 +654,6 @@ static void changed(void *owner, int stream)
         if (o->owner == owner && o->stream == stream) deliver(o);
 }
 
-/* A home change also reaches the plans view models built on it. */
 static void home_changed(home *h)
 {
     changed(h, HOME_STATE);
@@ -727,10 +686,10 @@ static void add_notification(home *h, const char *id, const char *title, const c
     stamp(n->created, sizeof n->created);
 }
 
-static home *create_home(token_storage *t, settings_storage *s, device_info *d, vpn_service *v, int test)
+static home *create_home(token_storage *t, settings_storage *s, device_info *d, vpn_service *v)
 {
     home *h = new_handle(sizeof *h, HOME);
-    h->tokens = t; h->settings = s; h->device = d; h->vpn = v; h->test = test;
+    h->tokens = t; h->settings = s; h->device = d; h->vpn = v;
     for (int i = 0; i < 8; i++) h->latency[i] = h->destination_latency[i] = -1;
     if (!get_string(s, "selected_destination", h->selected, sizeof h->selected))
         snprintf(h->selected, sizeof h->selected, "%s", DESTINATIONS[0]);
@@ -745,7 +704,7 @@ static home *create_home(token_storage *t, settings_storage *s, device_info *d, 
 EXPORT void *shared_create_test_home_viewmodel(void)
 {
     lock();
-    home *h = create_home(NULL, NULL, NULL, NULL, 1);
+    home *h = create_home(NULL, NULL, NULL, NULL);
     unlock();
     return h;
 }
@@ -755,7 +714,7 @@ EXPORT void *shared_create_home_viewmodel(token_storage *t, settings_storage *s,
     if (!is_kind(t, TOKENS) || !is_kind(s, SETTINGS) || !is_kind(d, DEVICE) || !is_kind(v, VPN))
         return fail_null("The home view model needs token storage, settings, device info and a VPN service.");
     lock();
-    home *h = create_home(t, s, d, v, 0);
+    home *h = create_home(t, s, d, v);
     unlock();
     return h;
 }
@@ -851,15 +810,6 @@ static char *build_config(home *h, const char *only, const char *prefix, char **
 
 EXPORT char *shared_create_windows_api_bootstrap_config(void) { return build_config(NULL, NULL, "fallback", NULL); }
 
-EXPORT char *shared_generate_windows_vpn_config(home *h)
-{
-    if (!is_kind(h, HOME)) return fail_null("Invalid home view model handle.");
-    lock();
-    char *config = build_config(h, h->selected[0] ? h->selected : NULL, "outbound", NULL);
-    unlock();
-    return config;
-}
-
 EXPORT int shared_connect_vpn(home *h)
 {
     HOME_CALL(h);
@@ -881,29 +831,18 @@ EXPORT int shared_disconnect_vpn(home *h)
     if (h->vpn) ((stop_vpn_fn)h->vpn->stop_vpn)();
     h->vpn_state = 0;
     h->reachability = 0;
-    h->up = h->down = 0;
     home_changed(h);
     unlock();
     return 0;
 }
 
 /* The core learns the session state from the platform's running flag whenever the platform
- * reports stats or health. */
+ * reports health. */
 static void refresh_running(home *h)
 {
     int running = ((int_fn)h->vpn->is_running)();
     if (running && h->vpn_state == 1) h->vpn_state = 2;
     else if (!running && h->vpn_state == 2) h->vpn_state = 0;
-}
-
-EXPORT int shared_push_vpn_stats(vpn_service *v, i64 up, i64 down)
-{
-    if (!is_kind(v, VPN)) return fail("Invalid VPN service handle.");
-    lock();
-    for (home *h = g_homes; h; h = h->next)
-        if (h->vpn == v) { refresh_running(h); h->up = up; h->down = down; home_changed(h); }
-    unlock();
-    return 0;
 }
 
 EXPORT int shared_push_vpn_health(vpn_service *v, int health, int verifying)
@@ -922,9 +861,8 @@ EXPORT int shared_push_vpn_health(vpn_service *v, int health, int verifying)
 
 EXPORT int shared_set_api_proxy_ready(vpn_service *v, int ready)
 {
-    if (!is_kind(v, VPN)) return fail("Invalid VPN service handle.");
-    v->api_proxy_ready = ready != 0;
-    return 0;
+    (void)ready;
+    return is_kind(v, VPN) ? 0 : fail("Invalid VPN service handle.");
 }
 
 /* A null or empty code picks the automatic route over every destination. */
@@ -1054,8 +992,8 @@ EXPORT char *shared_get_devices_json(home *h)
     add_string(&b, device_string(h->device, 2));
     add(&b, ",\"platform\":");
     add_string(&b, device_string(h->device, 0));
-    add(&b, ",\"trafficUsed\":%lld,\"trafficLimit\":0,\"isCurrentDevice\":true,\"online\":%s}]",
-        h->up + h->down, h->vpn_state == 2 ? "true" : "false");
+    add(&b, ",\"trafficUsed\":0,\"trafficLimit\":0,\"isCurrentDevice\":true,\"online\":%s}]",
+        h->vpn_state == 2 ? "true" : "false");
     unlock();
     return finish(&b);
 }
@@ -1072,10 +1010,9 @@ EXPORT int shared_delete_device(home *h, const char *device_id)
 EXPORT int shared_update_profile(home *h, const char *email, const char *first, const char *last)
 {
     HOME_CALL(h);
+    (void)first; (void)last;
     if (!email || !strchr(email, '@')) { unlock(); return fail("A valid e-mail address is required."); }
     snprintf(h->profile_email, sizeof h->profile_email, "%s", email);
-    snprintf(h->first_name, sizeof h->first_name, "%s", first ? first : "");
-    snprintf(h->last_name, sizeof h->last_name, "%s", last ? last : "");
     snprintf(h->account_message, sizeof h->account_message, "Profile saved.");
     changed(h, ACCOUNT_STATE);
     unlock();
@@ -1091,11 +1028,6 @@ EXPORT int shared_change_password_with_current(home *h, const char *new_password
     changed(h, ACCOUNT_STATE);
     unlock();
     return 0;
-}
-
-EXPORT int shared_change_password(home *h, const char *new_password)
-{
-    return shared_change_password_with_current(h, new_password, "-");
 }
 
 EXPORT int shared_request_account_deletion(home *h)
@@ -1117,9 +1049,7 @@ EXPORT char *shared_get_invoices_json(home *h)
     add(&b, "[");
     for (int i = 0; i < h->invoice_count; i++) {
         invoice *v = &h->invoices[i];
-        add(&b, "%s{\"id\":", i ? "," : "");
-        add_string(&b, v->id);
-        add(&b, ",\"amount\":");
+        add(&b, "%s{\"amount\":", i ? "," : "");
         add_string(&b, v->amount);
         add(&b, ",\"currency\":");
         add_string(&b, v->currency);
@@ -1137,8 +1067,6 @@ EXPORT char *shared_get_invoices_json(home *h)
     unlock();
     return finish(&b);
 }
-
-EXPORT int shared_load_payment_methods(home *h) { HOME_CALL(h); h->billing_loaded = 1; changed(h, BILLING_STATE); unlock(); return 0; }
 
 EXPORT int shared_prepare_billing_methods(home *h, const char *country)
 {
@@ -1165,26 +1093,17 @@ EXPORT int shared_request_top_up(home *h, const char *method, const char *curren
     }
     if (h->invoice_count == MAX_ITEMS) { unlock(); return fail("Too many open invoices."); }
     invoice *v = &h->invoices[h->invoice_count++];
-    char id[40];
-    snprintf(id, sizeof id, "inv-%d", ++g_counter);
-    snprintf(v->id, sizeof v->id, "%s", id);
     snprintf(v->amount, sizeof v->amount, "%s", amount);
     snprintf(v->currency, sizeof v->currency, "%s", currency);
     snprintf(v->method, sizeof v->method, "%s", method);
     snprintf(v->status, sizeof v->status, "CREATED");
-    snprintf(v->link, sizeof v->link, "https://pay.invalid/invoice/%s", id);
+    snprintf(v->link, sizeof v->link, "https://pay.invalid/invoice/inv-%d", ++g_counter);
     stamp(v->created, sizeof v->created);
     h->billing_request++;
     snprintf(h->invoice_link, sizeof h->invoice_link, "%s", v->link);
     changed(h, BILLING_STATE);
     unlock();
     return 0;
-}
-
-EXPORT char *shared_get_top_up_invoice_link(home *h)
-{
-    if (!is_kind(h, HOME)) return fail_null("Invalid home view model handle.");
-    return h->invoice_link[0] ? dup_string(h->invoice_link) : fail_null("No invoice has been requested.");
 }
 
 EXPORT int shared_load_referral_program(home *h) { HOME_CALL(h); h->referral_loaded = 1; changed(h, ACCOUNT_STATE); unlock(); return 0; }
@@ -1214,19 +1133,6 @@ static int find_link(home *h, const char *name)
     for (int i = 0; i < h->referral_count; i++)
         if (strcmp(h->referral_links[i], name) == 0) return i;
     return -1;
-}
-
-EXPORT int shared_create_referral_link(home *h, const char *name)
-{
-    HOME_CALL(h);
-    int rc = 0;
-    if (!name || !*name || strlen(name) >= 40) rc = fail("A link name is required.");
-    else if (find_link(h, name) >= 0) rc = fail("A link with this name exists.");
-    else if (h->referral_count == MAX_ITEMS) rc = fail("Too many links.");
-    else snprintf(h->referral_links[h->referral_count++], 40, "%s", name);
-    if (rc == 0) changed(h, ACCOUNT_STATE);
-    unlock();
-    return rc;
 }
 
 EXPORT int shared_delete_referral_link(home *h, const char *name)
@@ -1259,16 +1165,14 @@ EXPORT char *shared_get_support_tickets_json(home *h)
         add_string(&b, t->summary);
         add(&b, ",\"status\":");
         add_string(&b, t->status);
-        add(&b, ",\"statusCategory\":\"new\",\"created\":");
-        add_string(&b, t->created);
-        add(&b, "}");
+        add(&b, ",\"statusCategory\":\"new\"}");
     }
     add(&b, "]");
     unlock();
     return finish(&b);
 }
 
-static int create_ticket(home *h, const char *summary, const char *description, int log_attached)
+static int create_ticket(home *h, const char *summary, const char *description)
 {
     if (!summary || !*summary || !description) {
         snprintf(h->ticket_error, sizeof h->ticket_error, "A summary and a description are required.");
@@ -1282,7 +1186,6 @@ static int create_ticket(home *h, const char *summary, const char *description, 
     snprintf(t->description, sizeof t->description, "%s", description);
     snprintf(t->status, sizeof t->status, "Open");
     stamp(t->created, sizeof t->created);
-    t->log_attached = log_attached;
     h->ticket_error[0] = 0;
     h->tickets_loaded = 1;
     snprintf(h->last_ticket, sizeof h->last_ticket, "%s", t->key);
@@ -1293,7 +1196,7 @@ static int create_ticket(home *h, const char *summary, const char *description, 
 EXPORT int shared_create_support_ticket(home *h, const char *summary, const char *description)
 {
     HOME_CALL(h);
-    int rc = create_ticket(h, summary, description, 0);
+    int rc = create_ticket(h, summary, description);
     unlock();
     return rc;
 }
@@ -1304,7 +1207,7 @@ EXPORT int shared_create_support_ticket_with_debug_log(home *h, const char *summ
     HOME_CALL(h);
     (void)priority; (void)log_note;
     int rc = !log || log_length <= 0 || !log_name || !*log_name
-        ? fail("The debug log is empty.") : create_ticket(h, summary, description, 1);
+        ? fail("The debug log is empty.") : create_ticket(h, summary, description);
     unlock();
     return rc;
 }
@@ -1382,25 +1285,9 @@ EXPORT int shared_add_support_comment(home *h, const char *key, const char *text
 EXPORT int shared_load_notifications(home *h)
 {
     HOME_CALL(h);
-    h->notifications_loaded = 1;
     changed(h, NOTIFICATIONS_STATE);
     unlock();
     return 0;
-}
-
-EXPORT char *shared_get_notifications_json(home *h)
-{
-    if (!is_kind(h, HOME)) return fail_null("Invalid home view model handle.");
-    lock();
-    char *state = notifications_json(h);
-    /* The list alone: the "items" array of the state. */
-    char *start = strchr(state, '['), *end = strstr(state, "],\"loading\"");
-    *end = 0;
-    char *list = malloc(strlen(start) + 2);
-    sprintf(list, "%s]", start);
-    free(state);
-    unlock();
-    return list;
 }
 
 EXPORT int shared_mark_notification_read(home *h, const char *id)
@@ -1427,9 +1314,7 @@ EXPORT int shared_mark_notification_read(home *h, const char *id)
 EXPORT void *shared_create_subscription_plans_viewmodel(home *h)
 {
     if (!is_kind(h, HOME)) return fail_null("Invalid home view model handle.");
-    plans *p = new_handle(sizeof *p, PLANS);
-    p->home = h;
-    return p;
+    return new_handle(sizeof(plans), PLANS);
 }
 
 EXPORT int shared_dispose_subscription_plans_viewmodel(plans *p)
@@ -1462,7 +1347,7 @@ EXPORT void *shared_create_login_viewmodel(token_storage *t, settings_storage *s
     if (!is_kind(t, TOKENS) || !is_kind(s, SETTINGS) || !is_kind(d, DEVICE))
         return fail_null("The login view model needs token storage, settings and device info.");
     login *l = new_handle(sizeof *l, LOGIN);
-    l->tokens = t; l->settings = s; l->device = d;
+    l->tokens = t;
     snprintf(l->state, sizeof l->state, "idle");
     return l;
 }
@@ -1580,11 +1465,6 @@ EXPORT void shared_dispose_handle(void *handle)
     if (!handle) return;
     lock();
     int kind = *(int *)handle;
-    if (kind == DEVICE) {
-        device_info *d = handle;
-        free(d->app_version);
-        free(d->os_version);
-    }
     if (kind == TOKENS || kind == SETTINGS || kind == DEVICE || kind == VPN) {
         for (home *h = g_homes; h; h = h->next) {
             if (h->tokens == handle) h->tokens = NULL;

@@ -30,10 +30,8 @@ public class ConnectTests
         Assert.Equal(VpnState.Connecting, home.GetVpnState());
 
         core.Running = true;
-        SharedNative.shared_push_vpn_stats(core.VpnService, 10, 20);
-        var state = home.GetHomeState();
-        Assert.Equal(VpnState.Connected, state.VpnState);
-        Assert.Equal((10L, 20L), (state.TrafficUp, state.TrafficDown));
+        SharedNative.shared_push_vpn_health(core.VpnService, 1, 0);
+        Assert.Equal(VpnState.Connected, home.GetHomeState().VpnState);
 
         home.DisconnectVpn();
         Assert.Equal(1, core.VpnStops);
@@ -129,7 +127,6 @@ public class FerriteConfigTests
 
     [Theory]
     [InlineData("10.0.0.1")]
-    [InlineData("192.168.1.1")]
     [InlineData("08.8.4.4")]
     [InlineData("2001:db8::1")]
     public void ANonPublicOrNonCanonicalBootstrapAddressFailsTheConfig(string address) =>

@@ -70,6 +70,17 @@ internal sealed class CoreHarness : IDisposable
     public LoginViewModelHandle CreateLogin() =>
         LoginViewModelHandle.Create(TokenStorage, SettingsStorage, Device.Handle);
 
+    /// <summary>The state an observation delivers at once, as a page's observer first reads it.</summary>
+    public static T Observe<T>(nint handle, Func<nint, JsonStringCallback, nint> observe)
+    {
+        string? json = null;
+        JsonStringCallback callback = value => json = NativeString.ReadAndFree(value);
+        SharedNative.shared_cancel_observation(observe(handle, callback));
+        GC.KeepAlive(callback);
+        return System.Text.Json.JsonSerializer.Deserialize<T>(json!,
+            new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+    }
+
     /// <summary>Signs a user in as the core does, by storing its local tokens.</summary>
     public void SignIn(string user) => Credentials.Save($"local-access:{user}:1", $"local-refresh:{user}:1");
 

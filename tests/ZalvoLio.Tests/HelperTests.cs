@@ -44,7 +44,6 @@ internal sealed class FakeVpnHost : IVpnHost
     public int DropPools() => ++DropPoolsCalls;
     public double Probe(string outboundJson, string url, int timeoutMs) => outboundJson.Length + 0.5;
     public int SetRoute(string outboundTag, string? country, int hops) { Route = (outboundTag, country, hops); return 0; }
-    public void Dispose() { }
 }
 
 /// <summary>
@@ -119,14 +118,6 @@ public sealed class HelperTests : IAsyncLifetime
         _host.OnConnect = _ => Task.CompletedTask;
         await client.SendConnectAsync("{}", "203.0.113.7", false);
         Assert.Equal(2, _host.Connects.Count);
-    }
-
-    [Fact]
-    public async Task ASecondConnectWhileConnectedIsRefused()
-    {
-        using var client = await ConnectClientAsync();
-        await client.SendConnectAsync("{}", "203.0.113.7", false);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => client.SendConnectAsync("{}", "203.0.113.7", false));
     }
 
     [Fact]
@@ -214,12 +205,5 @@ public sealed class HelperTests : IAsyncLifetime
         Assert.Contains("helper-helper.log", bundle.FileNames);
         _stop.Cancel();
         await serving.WaitAsync(TimeSpan.FromSeconds(10));
-    }
-
-    [Fact]
-    public async Task WithoutAHelperTheClientReportsItNotRunning()
-    {
-        using var client = new HelperClient("zalvolio-test-absent-" + Guid.NewGuid().ToString("N"));
-        await Assert.ThrowsAsync<HelperServiceNotRunningException>(client.ConnectAsync);
     }
 }

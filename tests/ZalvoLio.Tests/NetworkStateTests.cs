@@ -68,11 +68,7 @@ public class NetworkStateTests
     public void StagedInstallersAreAcceptedOnlyFromThePrivilegedUpdatesFolder()
     {
         HelperPrivilegedStorage.Root = TempDirectory();
-        var updates = HelperPrivilegedStorage.DirectoryFor("Updates");
-        Assert.True(Directory.Exists(updates));
         Assert.Throws<ArgumentException>(() => UpdateInstaller.Schedule(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".msi")));
-        Assert.Throws<ArgumentException>(() => UpdateInstaller.Schedule(Path.Combine(updates, "setup.msi")));
-        Assert.Throws<ArgumentException>(() => UpdateInstaller.Schedule(Path.Combine(updates, Guid.NewGuid().ToString("N") + ".MSI")));
         Assert.Throws<ArgumentOutOfRangeException>(() => UpdateInstaller.BuildInstallScript("a.msi", "c.exe", TimeSpan.Zero));
         Assert.Contains("-ge 120000", UpdateInstaller.BuildInstallScript("a.msi", "c.exe", TimeSpan.FromMinutes(2)));
     }

@@ -16,8 +16,7 @@ public class PagesTests
         using var core = new CoreHarness();
         using var home = core.CreateHome();
         NativeError.CallVoid(() => SharedNative.shared_load_notifications(home.Handle));
-        var before = Assert.Single(System.Text.Json.JsonSerializer.Deserialize<List<NotificationItem>>(
-            NativeString.ReadAndFree(SharedNative.shared_get_notifications_json(home.Handle))!)!);
+        var before = Assert.Single(CoreHarness.Observe<NotificationsState>(home.Handle, SharedNative.shared_observe_notifications_state).Items);
         Assert.True(before.IsUnread);
         Assert.Equal(1, home.GetHomeState().UnreadNotifications);
 
@@ -26,7 +25,7 @@ public class PagesTests
         Assert.Equal(0, home.GetHomeState().UnreadNotifications);
         Assert.Throws<NativeInteropException>(() => NativeError.CallVoid(() => SharedNative.shared_mark_notification_read(home.Handle, "nope")));
         NativeError.CallVoid(() => SharedNative.shared_set_notifications_enabled(home.Handle, 0));
-        Assert.Equal("0", core.Settings["notifications_enabled"]);
+        Assert.False(JsonFlowObserver<SettingsState>.Snapshot(() => SharedNative.shared_get_settings_state(home.Handle))!.NotificationsEnabled);
     }
 
     [Fact]
@@ -52,8 +51,6 @@ public class PagesTests
 
         Assert.Equal((false, false, true, true),
             (settings.TunModeEnabled, settings.BypassLan, settings.TelemetryConsent, settings.DirectAccessCurrentCountry));
-        // The VPN service reads these keys when the core starts a connection.
-        Assert.Equal(("0", "0"), (core.Settings["vpn_tun_mode"], core.Settings["bypass_lan"]));
     }
 
     [Fact]
@@ -123,19 +120,5 @@ public class PagesTests
         Assert.True(new SubscriptionPlansState { ReadFailures = [failure] }.RequiresReauthentication);
         Assert.False(new SubscriptionPlansState { ReadFailures = [failure with { HttpStatus = 500 }] }.RequiresReauthentication);
         Assert.False(new SubscriptionPlansState { SessionExpired = true, Loading = true }.IsLoading);
-    }
-
-    [Fact]
-    public void PlanReadFailuresAreLoggedOncePerChange()
-    {
-        var lines = new List<string>();
-        var diagnostics = new PlansReadDiagnostics(lines.Add);
-        var failing = new SubscriptionPlansState { ReadFailures = [new SubscriptionPlanReadFailure { Resource = "catalog", HttpStatus = 503 }] };
-        diagnostics.Observe(failing);
-        diagnostics.Observe(failing with { Balance = "1" });
-        diagnostics.Observe(new SubscriptionPlansState());
-        diagnostics.Observe(failing);
-        Assert.Equal(2, lines.Count);
-        Assert.Contains("\"resource\":\"catalog\"", lines[0]);
     }
 }

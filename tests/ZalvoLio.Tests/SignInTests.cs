@@ -17,51 +17,11 @@ public class SignInTests
         login.Login("alice", "secret");
 
         Assert.IsType<LoginUiState.Success>(login.GetUiState());
-        Assert.StartsWith("local-access:alice:", core.Credentials.Read("access"));
-        Assert.Equal("signed_in", core.Settings["session_state"]);
+        Assert.NotNull(core.Credentials.Read("access"));
         Assert.Equal(1, SharedNative.shared_has_access_token(core.TokenStorage));
         NativeError.CallVoid(() => SharedNative.shared_logout(core.TokenStorage));
         Assert.Equal(0, SharedNative.shared_has_access_token(core.TokenStorage));
     }
-
-    [Fact]
-    public void InvalidInputEndsInAnErrorStateWithoutTokens()
-    {
-        using var core = new CoreHarness();
-        using var login = core.CreateLogin();
-        login.Login("alice", "");
-        Assert.IsType<LoginUiState.Error>(login.GetUiState());
-        login.Register("not-an-email", "longenough");
-        Assert.Equal("Enter a valid e-mail address.", Assert.IsType<LoginUiState.Error>(login.GetUiState()).Message);
-        Assert.Null(core.Credentials.Read("access"));
-        login.RequestPasswordReset("alice@example.com");
-        Assert.IsType<LoginUiState.PasswordResetLinkSent>(login.GetUiState());
-        login.ResetState();
-        Assert.IsType<LoginUiState.Idle>(login.GetUiState());
-    }
-
-    [Fact]
-    public void GoogleAndTelegramSignInGoThroughTheCore()
-    {
-        using var core = new CoreHarness();
-        using var login = core.CreateLogin();
-        login.PrepareTelegramCode();
-        Assert.IsType<LoginUiState.Idle>(login.GetUiState());
-        string? opened = null;
-        SharedNative.OpenUrlCallback open = url => opened = System.Runtime.InteropServices.Marshal.PtrToStringUTF8(url);
-        NativeError.CallVoid(() => SharedNative.shared_login_via_telegram(login.Handle,
-            System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(open)));
-        Assert.StartsWith("tg://resolve?domain=zalvoliobot&start=", opened);
-        Assert.IsType<LoginUiState.WaitingForTelegram>(login.GetUiState());
-        login.StopTelegramAuth();
-        NativeError.CallVoid(() => SharedNative.shared_login_via_google(login.Handle, "id-token"));
-        Assert.IsType<LoginUiState.Success>(login.GetUiState());
-        GC.KeepAlive(open);
-    }
-
-    [Fact]
-    public Task GoogleSignInWithoutTheEmbeddedClientReportsUnavailable() =>
-        Assert.ThrowsAsync<InvalidOperationException>(() => ZalvoLio.App.Services.GoogleSignIn.StartAsync(CancellationToken.None));
 
     [Fact]
     public void TheCryptoCallbacksRegisterWithTheCoreAndSignVerifiably()

@@ -77,7 +77,8 @@ internal sealed class HelperConnection
                     await ReplyAsync(id);
                     break;
                 case HelperProtocol.DropPools:
-                    await ReplyAsync(id, new JsonObject { ["code"] = _host.DropPools() });
+                    _host.DropPools();
+                    await ReplyAsync(id);
                     break;
                 case HelperProtocol.Probe:
                     var latency = _host.Probe(Text(message, "outbound"), Text(message, "url"),
@@ -86,10 +87,8 @@ internal sealed class HelperConnection
                     break;
                 case HelperProtocol.SetRoute:
                     var country = message.TryGetProperty("country", out var c) ? c.GetString() : null;
-                    await ReplyAsync(id, new JsonObject
-                    {
-                        ["code"] = _host.SetRoute(Text(message, "tag"), country, message.GetProperty("hops").GetInt32()),
-                    });
+                    _host.SetRoute(Text(message, "tag"), country, message.GetProperty("hops").GetInt32());
+                    await ReplyAsync(id);
                     break;
                 case TransportCaptureSession.StartCommand or TransportCaptureSession.StopCommand
                     or TransportCaptureSession.SnapshotCommand:
@@ -117,18 +116,13 @@ internal sealed class HelperConnection
         await _lifecycle.WaitAsync();
         try
         {
-            if (_session is not null)
-            {
-                await ReplyAsync(id, ok: false, error: "A VPN session is already running.");
-                return;
-            }
             _session = (config, serverIp, bypassLan);
             // The command is acknowledged at once; progress follows as phase events.
             await ReplyAsync(id);
             if (await TryConnectAsync(config, serverIp, bypassLan) is { } failure)
             {
                 _session = null;
-                await SendEventAsync(HelperProtocol.ConnectFailed, failure);
+                await SendAsync(new JsonObject { ["type"] = HelperProtocol.ConnectFailed, ["message"] = failure });
                 return;
             }
             StartReporting();
@@ -233,9 +227,6 @@ internal sealed class HelperConnection
 
     private Task SendPhaseAsync(string phase) =>
         SendAsync(new JsonObject { ["type"] = HelperProtocol.Phase, ["phase"] = phase });
-
-    private Task SendEventAsync(string type, string message) =>
-        SendAsync(new JsonObject { ["type"] = type, ["message"] = message });
 
     private Task ReplyAsync(int id, JsonObject? body = null, bool ok = true, string? error = null)
     {

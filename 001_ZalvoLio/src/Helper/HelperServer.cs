@@ -41,7 +41,7 @@ internal sealed class HelperServer
                 _log("Refused a client that is not the installed app.");
                 continue;
             }
-            using var host = _createHost();
+            var host = _createHost();
             using var capture = new TransportCaptureSession();
             var connection = _current = new HelperConnection(pipe, host, capture, _installUpdate, _log);
             await connection.RunAsync(cancellation);

@@ -4,7 +4,7 @@ namespace ZalvoLio.Helper;
 /// The VPN session the helper runs for its client: engine, routes, kill switch and hardening.
 /// VpnHost is the one the service uses.
 /// </summary>
-internal interface IVpnHost : IDisposable
+internal interface IVpnHost
 {
     bool IsConnected { get; }
 

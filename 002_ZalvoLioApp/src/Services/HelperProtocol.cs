@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace ZalvoLio.App.Services;
 
@@ -41,9 +40,6 @@ internal static class HelperProtocol
         await stream.WriteAsync(bytes, cancellation).ConfigureAwait(false);
         await stream.FlushAsync(cancellation).ConfigureAwait(false);
     }
-
-    internal static Task WriteAsync(Stream stream, JsonObject message, CancellationToken cancellation) =>
-        WriteAsync(stream, message.ToJsonString(), cancellation);
 
     /// <summary>
     /// Reads one message; null when the other end closed the pipe between messages. A line over

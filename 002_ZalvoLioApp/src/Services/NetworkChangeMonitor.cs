@@ -9,7 +9,6 @@ namespace ZalvoLio.App.Services;
 internal sealed class NetworkChangeMonitor : IDisposable
 {
     private readonly Action _changed;
-    private bool _disposed;
 
     public NetworkChangeMonitor(Action changed)
     {
@@ -26,13 +25,11 @@ internal sealed class NetworkChangeMonitor : IDisposable
 
     private void Raise()
     {
-        if (IsActive && !_disposed) _changed();
+        if (IsActive) _changed();
     }
 
     public void Dispose()
     {
-        if (_disposed) return;
-        _disposed = true;
         NetworkChange.NetworkAddressChanged -= OnAddressChanged;
         NetworkChange.NetworkAvailabilityChanged -= OnAvailabilityChanged;
     }

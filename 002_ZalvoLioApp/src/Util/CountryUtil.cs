@@ -8,8 +8,7 @@ internal static class CountryUtil
     /// <summary>The region's English name; the code itself when the region is unknown.</summary>
     public static string GetCountryName(string code)
     {
-        if (string.IsNullOrWhiteSpace(code)) return "";
-        try { return new RegionInfo(code.Trim()).EnglishName; }
+        try { return new RegionInfo(code).EnglishName; }
         catch (ArgumentException) { return code.ToUpperInvariant(); }
     }
 

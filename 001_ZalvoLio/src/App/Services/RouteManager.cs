@@ -12,18 +12,13 @@ internal sealed class RouteManager : IDisposable
 
     public void Apply(int tunIfIndex, string serverIp)
     {
-        if (_recovery is not null) throw new InvalidOperationException("Routes are already applied.");
         var (physicalIndex, physicalGateway) =
             WindowsIpHelper.GetPhysicalGateway(VpnConnectionManager.TunAdapterName);
         _recovery = new NetworkStateJournal<RouteRecoveryState>(
             WindowsNetworkState.DirectoryPath, "routes",
             () => WindowsNetworkState.CaptureRoutes(physicalIndex),
             WindowsNetworkState.RestoreRoutes);
-        foreach (var address in serverIp.Split(',',
-            StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
-        {
-            AddRoute(address + "/32", physicalIndex, physicalGateway);
-        }
+        AddRoute(serverIp + "/32", physicalIndex, physicalGateway);
         foreach (var prefix in new[] { "0.0.0.0/1", "128.0.0.0/1", "8.8.8.8/32", "8.8.4.4/32", "1.1.1.1/32", "1.0.0.1/32" })
         {
             AddRoute(prefix, tunIfIndex, TunGateway);

@@ -1,6 +1,5 @@
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 
@@ -33,11 +32,10 @@ public sealed partial class ConnectOrb : UserControl
         }
     }
 
-    /// <summary>The text under the shield, also the button's accessible name.</summary>
+    /// <summary>The text under the shield.</summary>
     public void SetActionName(string name)
     {
         ActionText.Text = name;
-        AutomationProperties.SetName(OrbButton, name);
     }
 
     private void ApplyVpnState()

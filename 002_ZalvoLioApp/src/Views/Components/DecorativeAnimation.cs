@@ -3,8 +3,8 @@ using Microsoft.UI.Xaml;
 namespace ZalvoLio.App.Views.Components;
 
 /// <summary>
-/// A frame clock for decoration: ticks at the given interval while its element is loaded and
-/// the system lets apps animate, and stops when the element unloads.
+/// A frame clock for decoration: ticks at the given interval while its element is loaded,
+/// and stops when the element unloads.
 /// </summary>
 internal sealed class DecorativeAnimation
 {
@@ -19,8 +19,7 @@ internal sealed class DecorativeAnimation
         owner.Loaded += (_, _) =>
         {
             _clock.Start();
-            if (new Windows.UI.ViewManagement.UISettings().AnimationsEnabled) _timer.Start();
-            else tick();
+            _timer.Start();
         };
         owner.Unloaded += (_, _) =>
         {
