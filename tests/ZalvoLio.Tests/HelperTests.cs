@@ -1,5 +1,6 @@
 extern alias helper;
 using System.Collections.Concurrent;
+using System.IO.Pipes;
 using System.Text.Json;
 using ZalvoLio.App.Services;
 using Xunit;
@@ -55,16 +56,21 @@ public sealed class HelperTests : IAsyncLifetime
     private readonly string _pipe = "zalvolio-test-" + Guid.NewGuid().ToString("N");
     private readonly CancellationTokenSource _stop = new();
     private readonly FakeVpnHost _host = new();
-    private readonly List<string> _installed = [];
-    private bool _authorized = true;
+    private readonly ConcurrentQueue<string> _installed = new();
+    private Func<bool> _authorize = () => true;
     private Task _serving = Task.CompletedTask;
 
     public Task InitializeAsync()
     {
-        var server = new HelperServer(_pipe, _ => _authorized, () => _host,
-            (path, _) => { _installed.Add(path); return Task.CompletedTask; }, _ => { });
-        _serving = Task.Run(() => server.RunAsync(_stop.Token));
+        _serving = Serve(_pipe);
         return Task.CompletedTask;
+    }
+
+    private Task Serve(string pipe)
+    {
+        var server = new HelperServer(pipe, _ => _authorize(), () => _host,
+            (path, _) => { _installed.Enqueue(path); return Task.CompletedTask; }, _ => { });
+        return Task.Run(() => server.RunAsync(_stop.Token));
     }
 
     public async Task DisposeAsync()
@@ -179,9 +185,39 @@ public sealed class HelperTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AClientThatLeavesBeforeTheHelloEndsOnlyItsOwnConnection()
+    {
+        // The server checks the first client only once it has gone, so the hello meets a closed pipe.
+        var left = new TaskCompletionSource();
+        _authorize = () => { left.Task.Wait(); return true; };
+        using (var early = new NamedPipeClientStream(".", _pipe, PipeDirection.InOut, PipeOptions.Asynchronous))
+            await early.ConnectAsync(5_000);
+        left.SetResult();
+
+        using var client = await ConnectClientAsync();
+        await client.SendDropPoolsAsync();
+        Assert.Equal(1, _host.DropPoolsCalls);
+    }
+
+    [Fact]
+    public async Task AnUpdateIsInstalledWhileTheVpnConnectionStaysOpen()
+    {
+        _serving = Task.WhenAll(_serving, Serve(HelperProtocol.PipeName));
+        using var vpn = new HelperClient();
+        await vpn.ConnectAsync();
+        await vpn.SendConnectAsync("{}", "203.0.113.7", false);
+
+        await HelperClient.RequestInstallUpdateAsync("/updates/setup.msi", CancellationToken.None);
+
+        Assert.Equal(["/updates/setup.msi"], _installed);
+        Assert.True(vpn.IsConnected);
+        Assert.Equal(0, _host.Disconnects);
+    }
+
+    [Fact]
     public async Task OnlyTheInstalledAppIsAccepted()
     {
-        _authorized = false;
+        _authorize = () => false;
         using var client = new HelperClient(_pipe);
         await Assert.ThrowsAsync<InvalidOperationException>(client.ConnectAsync);
         // Off Windows the client's process cannot be read, so the real check refuses everyone.
@@ -197,6 +233,12 @@ public sealed class HelperTests : IAsyncLifetime
         File.WriteAllText(Path.Combine(logs, "helper.log"), "helper up\n");
         var server = new HelperServer(_pipe, _ => true, () => _host, (_, _) => Task.CompletedTask, _ => { });
         var serving = Task.Run(() => server.ServeDiagnosticsAsync(logs, _stop.Token));
+        // A client that sends nothing is dropped after the request timeout; the next is served.
+        using (var silent = new NamedPipeClientStream(".", NativeLogSnapshot.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
+        {
+            await silent.ConnectAsync(5_000);
+            Assert.Equal(0, await silent.ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+        }
 
         var bundle = await LogExporter.ToBytesAsync();
 

@@ -16,6 +16,7 @@ internal sealed class HelperConnection
     private readonly Stream _pipe;
     private readonly IVpnHost _host;
     private readonly TransportCaptureSession _capture;
+    private readonly SemaphoreSlim _vpnSession;
     private readonly Func<string, CancellationToken, Task> _installUpdate;
     private readonly Action<string> _log;
     private readonly SemaphoreSlim _writeLock = new(1, 1);
@@ -23,12 +24,14 @@ internal sealed class HelperConnection
     private CancellationTokenSource? _reporting;
     private (string Config, string ServerIp, bool BypassLan)? _session;
 
-    public HelperConnection(Stream pipe, IVpnHost host, TransportCaptureSession capture,
+    /// <param name="vpnSession">Shared by every client: held from a connect until the session is undone.</param>
+    public HelperConnection(Stream pipe, IVpnHost host, TransportCaptureSession capture, SemaphoreSlim vpnSession,
         Func<string, CancellationToken, Task> installUpdate, Action<string> log)
     {
         _pipe = pipe;
         _host = host;
         _capture = capture;
+        _vpnSession = vpnSession;
         _installUpdate = installUpdate;
         _log = log;
     }
@@ -36,15 +39,15 @@ internal sealed class HelperConnection
     public async Task RunAsync(CancellationToken cancellation)
     {
         using var process = System.Diagnostics.Process.GetCurrentProcess();
-        await SendAsync(new JsonObject
-        {
-            ["type"] = HelperProtocol.Hello,
-            ["pid"] = process.Id,
-            ["startUtc"] = new DateTimeOffset(process.StartTime.ToUniversalTime(), TimeSpan.Zero),
-            ["path"] = process.MainModule?.FileName ?? "",
-        });
         try
         {
+            await SendAsync(new JsonObject
+            {
+                ["type"] = HelperProtocol.Hello,
+                ["pid"] = process.Id,
+                ["startUtc"] = new DateTimeOffset(process.StartTime.ToUniversalTime(), TimeSpan.Zero),
+                ["path"] = process.MainModule?.FileName ?? "",
+            });
             while (await HelperProtocol.ReadAsync(_pipe, cancellation) is { } message)
                 _ = Task.Run(() => HandleAsync(message, cancellation), cancellation);
         }
@@ -116,12 +119,13 @@ internal sealed class HelperConnection
         await _lifecycle.WaitAsync();
         try
         {
+            await _vpnSession.WaitAsync();
             _session = (config, serverIp, bypassLan);
             // The command is acknowledged at once; progress follows as phase events.
             await ReplyAsync(id);
             if (await TryConnectAsync(config, serverIp, bypassLan) is { } failure)
             {
-                _session = null;
+                EndSession();
                 await SendAsync(new JsonObject { ["type"] = HelperProtocol.ConnectFailed, ["message"] = failure });
                 return;
             }
@@ -154,10 +158,18 @@ internal sealed class HelperConnection
             StopReporting();
             _capture.StopOwned();
             var active = _session is not null || _host.IsConnected;
-            _session = null;
-            if (active || !onlyWhenActive) await _host.DisconnectAsync();
+            try { if (active || !onlyWhenActive) await _host.DisconnectAsync(); }
+            finally { EndSession(); }
         }
         finally { _lifecycle.Release(); }
+    }
+
+    /// <summary>Lets another client's VPN session start once this one is over.</summary>
+    private void EndSession()
+    {
+        if (_session is null) return;
+        _session = null;
+        _vpnSession.Release();
     }
 
     private void StartReporting()
@@ -203,7 +215,7 @@ internal sealed class HelperConnection
             catch (Exception ex) { _log("Cleanup after the engine crash: " + ex.Message); }
             if (await TryConnectAsync(session.Config, session.ServerIp, session.BypassLan) is not null)
             {
-                _session = null;
+                EndSession();
                 StopReporting();
                 await SendAsync(new JsonObject { ["type"] = HelperProtocol.Crash, ["willRestart"] = false });
             }

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Security.AccessControl;
@@ -7,8 +8,9 @@ using ZalvoLio.App.Services;
 namespace ZalvoLio.Helper;
 
 /// <summary>
-/// Serves the helper pipe to one client at a time and the native diagnostics pipe. A client is
-/// accepted only when it is the installed app: the ZalvoLio.App.exe beside this helper.
+/// Serves the helper pipe, each client on its own task with one VPN session at a time, and the
+/// native diagnostics pipe. A client is accepted only when it is the installed app: the
+/// ZalvoLio.App.exe beside this helper. A client that fails ends only its own connection.
 /// </summary>
 internal sealed class HelperServer
 {
@@ -17,7 +19,8 @@ internal sealed class HelperServer
     private readonly Func<IVpnHost> _createHost;
     private readonly Func<string, CancellationToken, Task> _installUpdate;
     private readonly Action<string> _log;
-    private HelperConnection? _current;
+    private readonly ConcurrentDictionary<HelperConnection, byte> _connections = new();
+    private readonly SemaphoreSlim _vpnSession = new(1, 1);
 
     public HelperServer(string pipeName, Func<NamedPipeServerStream, bool> authorize, Func<IVpnHost> createHost,
         Func<string, CancellationToken, Task> installUpdate, Action<string> log)
@@ -33,39 +36,69 @@ internal sealed class HelperServer
     {
         while (!cancellation.IsCancellationRequested)
         {
-            using var pipe = CreatePipe(_pipeName, 1);
-            try { await pipe.WaitForConnectionAsync(cancellation); }
-            catch (OperationCanceledException) { return; }
-            if (!_authorize(pipe))
+            NamedPipeServerStream? pipe = null;
+            try
             {
-                _log("Refused a client that is not the installed app.");
+                pipe = CreatePipe(_pipeName, NamedPipeServerStream.MaxAllowedServerInstances);
+                await pipe.WaitForConnectionAsync(cancellation);
+            }
+            catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+            {
+                pipe?.Dispose();
+                return;
+            }
+            catch (Exception ex)
+            {
+                pipe?.Dispose();
+                _log("Waiting for the next client failed: " + ex.Message);
+                // A pause, so a failure that repeats does not spin; it ends early when stopping.
+                await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(1), cancellation));
                 continue;
             }
-            var host = _createHost();
-            using var capture = new TransportCaptureSession();
-            var connection = _current = new HelperConnection(pipe, host, capture, _installUpdate, _log);
-            await connection.RunAsync(cancellation);
-            _current = null;
+            _ = Task.Run(() => ServeAsync(pipe, cancellation));
         }
     }
 
-    /// <summary>Ends the client's VPN session before the service stops.</summary>
-    public Task EndSessionAsync() => _current?.EndSessionAsync() ?? Task.CompletedTask;
+    private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken cancellation)
+    {
+        HelperConnection? connection = null;
+        try
+        {
+            if (!_authorize(pipe))
+            {
+                _log("Refused a client that is not the installed app.");
+                return;
+            }
+            using var capture = new TransportCaptureSession();
+            connection = new HelperConnection(pipe, _createHost(), capture, _vpnSession, _installUpdate, _log);
+            _connections[connection] = 0;
+            await connection.RunAsync(cancellation);
+        }
+        catch (Exception ex) { _log("A client's connection failed: " + ex.Message); }
+        finally
+        {
+            if (connection is not null) _connections.TryRemove(connection, out _);
+            pipe.Dispose();
+        }
+    }
+
+    /// <summary>Ends the clients' VPN session before the service stops.</summary>
+    public Task EndSessionAsync() => Task.WhenAll(_connections.Keys.Select(c => c.EndSessionAsync()));
 
     /// <summary>Answers the app's log export with the helper's own logs.</summary>
     public async Task ServeDiagnosticsAsync(string logDirectory, CancellationToken cancellation)
     {
         while (!cancellation.IsCancellationRequested)
         {
-            using var pipe = CreatePipe(NativeLogSnapshot.PipeName, 1);
             try
             {
+                using var pipe = CreatePipe(NativeLogSnapshot.PipeName, 1);
                 await pipe.WaitForConnectionAsync(cancellation);
                 await NativeLogSnapshot.ServeAsync(pipe, () => _authorize(pipe),
                     () => NativeLogSnapshot.Read(logDirectory), cancellation);
             }
-            catch (OperationCanceledException) { return; }
-            catch (IOException ex) { _log("Diagnostics request failed: " + ex.Message); }
+            catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { return; }
+            catch (Exception ex) { _log("Diagnostics request failed: " + ex.Message); }
         }
     }
 
