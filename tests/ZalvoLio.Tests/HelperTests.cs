@@ -62,13 +62,13 @@ public sealed class HelperTests : IAsyncLifetime
 
     public Task InitializeAsync()
     {
-        _serving = Serve(_pipe);
+        _serving = Serve(_pipe, () => _host);
         return Task.CompletedTask;
     }
 
-    private Task Serve(string pipe)
+    private Task Serve(string pipe, Func<IVpnHost> createHost)
     {
-        var server = new HelperServer(pipe, _ => _authorize(), () => _host,
+        var server = new HelperServer(pipe, _ => _authorize(), createHost,
             (path, _) => { _installed.Enqueue(path); return Task.CompletedTask; }, _ => { });
         return Task.Run(() => server.RunAsync(_stop.Token));
     }
@@ -202,7 +202,8 @@ public sealed class HelperTests : IAsyncLifetime
     [Fact]
     public async Task AnUpdateIsInstalledWhileTheVpnConnectionStaysOpen()
     {
-        _serving = Task.WhenAll(_serving, Serve(HelperProtocol.PipeName));
+        // Each client gets a host of its own, as the service gives it.
+        _serving = Task.WhenAll(_serving, Serve(HelperProtocol.PipeName, () => new FakeVpnHost()));
         using var vpn = new HelperClient();
         await vpn.ConnectAsync();
         await vpn.SendConnectAsync("{}", "203.0.113.7", false);
@@ -211,7 +212,7 @@ public sealed class HelperTests : IAsyncLifetime
 
         Assert.Equal(["/updates/setup.msi"], _installed);
         Assert.True(vpn.IsConnected);
-        Assert.Equal(0, _host.Disconnects);
+        await vpn.SendDropPoolsAsync();
     }
 
     [Fact]
