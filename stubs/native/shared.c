@@ -11,9 +11,15 @@
  *   - the callbacks the app registers (token storage, settings storage, device info, core VPN
  *     service) are called where the core would call them; the crypto callbacks are accepted
  *     but unused, since no data here is encrypted.
- * There is no backend: sign-in accepts any non-empty credentials and issues a local token, the
- * destinations are a fixed local list, and billing always answers unpaid.
+ * There is no backend: sign-in accepts any non-empty credentials and issues a local token (the
+ * Telegram bot's confirmation comes a few seconds after its link opens), the destinations are a
+ * fixed local list, the balance is zero, billing always answers unpaid, and the offered release
+ * is the one in release.json beside this library.
  */
+#ifndef _WIN32
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#endif
 #include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -36,6 +42,14 @@ static BOOL CALLBACK init_lock(PINIT_ONCE once, PVOID param, PVOID *context)
 }
 static void lock(void) { InitOnceExecuteOnce(&g_lock_once, init_lock, NULL, NULL); EnterCriticalSection(&g_lock); }
 static void unlock(void) { LeaveCriticalSection(&g_lock); }
+#define THREAD_RESULT DWORD WINAPI
+#define THREAD_RETURN return 0
+static void start_thread(LPTHREAD_START_ROUTINE run, void *arg)
+{
+    HANDLE thread = CreateThread(NULL, 0, run, arg, 0, NULL);
+    if (thread) CloseHandle(thread);
+}
+static void sleep_ms(int ms) { Sleep((DWORD)ms); }
 #ifdef _MSC_VER
 #define THREAD_LOCAL __declspec(thread)
 #else
@@ -56,6 +70,18 @@ static void init_lock(void)
 }
 static void lock(void) { pthread_once(&g_lock_once, init_lock); pthread_mutex_lock(&g_lock); }
 static void unlock(void) { pthread_mutex_unlock(&g_lock); }
+#define THREAD_RESULT void *
+#define THREAD_RETURN return NULL
+static void start_thread(void *(*run)(void *), void *arg)
+{
+    pthread_t thread;
+    if (pthread_create(&thread, NULL, run, arg) == 0) pthread_detach(thread);
+}
+static void sleep_ms(int ms)
+{
+    struct timespec delay = { ms / 1000, (ms % 1000) * 1000000L };
+    nanosleep(&delay, NULL);
+}
 #define THREAD_LOCAL __thread
 #endif
 
@@ -216,14 +242,14 @@ typedef struct home {
     vpn_service *vpn;
     int vpn_state, probing, reloading, testing, reachability;
     char selected[8];
-    i64 latency[8], destination_latency[8];
+    i64 speed, destination_latency[8];
     char error[160];
     int conflict;
     i64 session_generation;
     notification notifications[MAX_ITEMS]; int notification_count;
     char marking_read[40];
     invoice invoices[MAX_ITEMS]; int invoice_count;
-    char referral_links[MAX_ITEMS][40]; int referral_count, referral_loaded;
+    char referral_link[40]; int referral_loaded;
     ticket tickets[MAX_ITEMS]; int ticket_count, tickets_loaded;
     comment comments[MAX_ITEMS]; int comment_count;
     char comments_loaded[MAX_ITEMS][24]; int comments_loaded_count;
@@ -235,14 +261,15 @@ typedef struct home {
     i64 billing_preparation, billing_request;
     int billing_loaded;
     char invoice_link[160];
-    char update_kind[24];
+    char update_kind[24], update_version[32], update_url[512], update_sha256[72], update_notes[1024];
     struct home *next;
 } home;
 
-typedef struct {
-    int kind;
+typedef struct login {
+    int kind, telegram_attempt;
     token_storage *tokens;
     char state[32], message[160], telegram_code[16];
+    struct login *next;
 } login;
 
 typedef struct { int kind; int loaded; } plans;
@@ -257,10 +284,12 @@ typedef struct observation {
 } observation;
 
 static home *g_homes;
+static login *g_logins;
 static observation *g_observations;
 static int g_counter;
 
 static const char *const DESTINATIONS[] = { "DE", "NL", "US", "JP" };
+static const char BALANCE[] = "0.00";
 #define DESTINATION_COUNT 4
 
 static void *new_handle(size_t size, int kind)
@@ -456,13 +485,12 @@ static const char *REACHABILITY[] = { NULL, "VERIFYING", "REACHABLE", "UNREACHAB
 static char *home_json(home *h)
 {
     buffer b = { 0 };
-    add(&b, "{\"vpnState\":%d,\"userBalance\":\"0.00\",\"destinationCountries\":[", h->vpn_state);
+    add(&b, "{\"vpnState\":%d,\"userBalance\":\"%s\",\"destinationCountries\":[", h->vpn_state, BALANCE);
     for (int i = 0; i < DESTINATION_COUNT; i++) add(&b, "%s\"%s\"", i ? "," : "", DESTINATIONS[i]);
     add(&b, "],\"selectedDestination\":");
     add_string(&b, h->selected[0] ? h->selected : NULL);
     add(&b, ",\"latencies\":{");
-    for (int i = 0, n = 0; i < DESTINATION_COUNT; i++)
-        if (h->latency[i] >= 0) add(&b, "%s\"outbound-%s\":%lld", n++ ? "," : "", DESTINATIONS[i], h->latency[i]);
+    if (h->speed >= 0) add(&b, "\"socks-in\":%lld", h->speed);
     add(&b, "},\"destinationLatencies\":{");
     for (int i = 0, n = 0; i < DESTINATION_COUNT; i++)
         if (h->destination_latency[i] >= 0) add(&b, "%s\"%s\":%lld", n++ ? "," : "", DESTINATIONS[i], h->destination_latency[i]);
@@ -471,7 +499,7 @@ static char *home_json(home *h)
         h->probing ? "true" : "false", h->reloading ? "true" : "false", h->testing ? "true" : "false",
         unread_count(h));
     add_string(&b, h->error[0] ? h->error : NULL);
-    add(&b, ",\"balanceDepleted\":false,\"reachability\":");
+    add(&b, ",\"balanceDepleted\":%s,\"reachability\":", strtod(BALANCE, NULL) <= 0 ? "true" : "false");
     add_string(&b, REACHABILITY[h->reachability]);
     add(&b, ",\"deviceRegistrationConflict\":");
     if (h->conflict) {
@@ -525,8 +553,8 @@ static char *account_json(home *h)
     add_string(&b, user);
     add(&b, ",\"email\":");
     add_string(&b, email);
-    add(&b, ",\"emailConfirmed\":false,\"deviceCount\":1,\"balance\":\"0.00\",\"unreadNotifications\":%d}",
-        unread_count(h));
+    add(&b, ",\"emailConfirmed\":false,\"deviceCount\":1,\"balance\":\"%s\",\"unreadNotifications\":%d}",
+        BALANCE, unread_count(h));
     free(user);
     return finish(&b);
 }
@@ -575,6 +603,16 @@ static char *update_json(home *h)
     buffer b = { 0 };
     add(&b, "{\"kind\":");
     add_string(&b, h->update_kind[0] ? h->update_kind : "idle");
+    if (strcmp(h->update_kind, "update_available") == 0) {
+        add(&b, ",\"version\":");
+        add_string(&b, h->update_version);
+        add(&b, ",\"binaryUrl\":");
+        add_string(&b, h->update_url[0] ? h->update_url : NULL);
+        add(&b, ",\"assetSha256\":");
+        add_string(&b, h->update_sha256[0] ? h->update_sha256 : NULL);
+        add(&b, ",\"releaseNotes\":");
+        add_string(&b, h->update_notes[0] ? h->update_notes : NULL);
+    }
     add(&b, "}");
     return finish(&b);
 }
@@ -587,7 +625,7 @@ static char *plans_json(plans *p)
         return finish(&b);
     }
     add(&b, "{\"loading\":false,\"sessionExpired\":false,\"readFailures\":[],\"plansEnabled\":true,"
-        "\"catalogState\":\"loaded\",\"plans\":["
+        "\"catalogState\":\"ready\",\"plans\":["
         "{\"id\":\"plan-basic\",\"slug\":\"basic\",\"name\":\"Basic\",\"description\":\"One device\","
         "\"deviceLimit\":1,\"meteredDataGb\":100,\"terms\":[{\"months\":1,\"price\":\"4.99\","
         "\"monthlyEquivalent\":\"4.99\",\"savePercent\":0},{\"months\":12,\"price\":\"47.88\","
@@ -595,10 +633,10 @@ static char *plans_json(plans *p)
         "{\"id\":\"plan-family\",\"slug\":\"family\",\"name\":\"Family\",\"description\":\"Five devices\","
         "\"deviceLimit\":5,\"meteredDataGb\":500,\"terms\":[{\"months\":1,\"price\":\"9.99\","
         "\"monthlyEquivalent\":\"9.99\",\"savePercent\":0}]}],"
-        "\"paygDeviceCost\":\"1.00\",\"balance\":\"0.00\",\"balanceAvailable\":true,\"subscriptionLoaded\":true,"
+        "\"paygDeviceCost\":\"1.00\",\"balance\":\"%s\",\"balanceAvailable\":true,\"subscriptionLoaded\":true,"
         "\"currentPlanSlug\":null,\"currentStatus\":null,\"currentDeviceLimit\":0,\"currentCoveredDeviceCount\":0,"
         "\"currentPeriodEnd\":null,\"currentAutoRenew\":false,\"currentCoverageActive\":false,"
-        "\"currentTeamOwned\":false,\"purchaseBlockedReason\":null}");
+        "\"currentTeamOwned\":false,\"purchaseBlockedReason\":null}", BALANCE);
     return finish(&b);
 }
 
@@ -690,7 +728,8 @@ static home *create_home(token_storage *t, settings_storage *s, device_info *d, 
 {
     home *h = new_handle(sizeof *h, HOME);
     h->tokens = t; h->settings = s; h->device = d; h->vpn = v;
-    for (int i = 0; i < 8; i++) h->latency[i] = h->destination_latency[i] = -1;
+    h->speed = -1;
+    for (int i = 0; i < 8; i++) h->destination_latency[i] = -1;
     if (!get_string(s, "selected_destination", h->selected, sizeof h->selected))
         snprintf(h->selected, sizeof h->selected, "%s", DESTINATIONS[0]);
     if (strcmp(h->selected, "auto") == 0) h->selected[0] = 0;
@@ -898,24 +937,25 @@ EXPORT int shared_refresh_account_summary(home *h)
     return 0;
 }
 
-/* Probing asks the platform: each destination's outbound JSON goes through probeOutboundJson. */
+/* Probing asks the platform: each destination's outbound JSON goes through probeOutboundJson,
+ * with an empty URL so that the platform's own default applies. The speed test measures the
+ * selected destination (the quickest one on the automatic route) and keeps it under the SOCKS
+ * inbound's tag, which Home shows. */
 static void probe_all(home *h, int testing)
 {
-    char *config = build_config(h, NULL, "fallback", NULL);
-    if (testing) h->testing = 1; else h->probing = 1;
+    char *config = build_config(h, testing && h->selected[0] ? h->selected : NULL, "fallback", NULL);
+    char *outbound = config;
+    if (testing) { h->testing = 1; h->speed = -1; } else h->probing = 1;
     home_changed(h);
-    for (int i = 0; i < DESTINATION_COUNT; i++) {
-        char *outbound = strstr(config, "{\"tag\":\"fallback-");
-        for (int skip = 0; skip < i && outbound; skip++) outbound = strstr(outbound + 1, "{\"tag\":\"fallback-");
-        if (!outbound) break;
-        char *end = strstr(outbound, "\"security\":\"tls\"}}");
-        if (!end) break;
-        end += strlen("\"security\":\"tls\"}}");
+    for (int i = 0; (outbound = strstr(outbound, "{\"tag\":\"fallback-")) != NULL; i++) {
+        char *end = strstr(outbound, "\"security\":\"tls\"}}") + strlen("\"security\":\"tls\"}}");
         char saved = *end;
         *end = 0;
-        i64 ms = h->vpn ? ((probe_json_fn)h->vpn->probe_json)(outbound, "http://1.1.1.1/cdn-cgi/trace", 5000) : -1;
+        i64 ms = h->vpn ? ((probe_json_fn)h->vpn->probe_json)(outbound, "", 5000) : -1;
         *end = saved;
-        if (testing) h->latency[i] = ms; else h->destination_latency[i] = ms;
+        outbound = end;
+        if (!testing) h->destination_latency[i] = ms;
+        else if (ms >= 0 && (h->speed < 0 || ms < h->speed)) h->speed = ms;
     }
     h->testing = h->probing = 0;
     free(config);
@@ -927,30 +967,94 @@ EXPORT int shared_test_connectivity(home *h) { HOME_CALL(h); probe_all(h, 1); un
 
 EXPORT int shared_supports_destination_probing(home *h) { return is_kind(h, HOME) && h->vpn != NULL; }
 
-EXPORT int shared_confirm_device_registration_conflict(home *h, const char *device_id, i64 generation)
+/* Confirming registers this device in a new session generation; dismissing keeps the
+ * registration as it was. Either clears the conflict. */
+static int resolve_conflict(home *h, const char *device_id, i64 generation, int confirm)
 {
     HOME_CALL(h);
     if (!h->conflict || generation != h->session_generation || !device_id) { unlock(); return fail("The conflict is no longer current."); }
     h->conflict = 0;
-    h->session_generation++;
+    if (confirm) h->session_generation++;
     home_changed(h);
     unlock();
     return 0;
 }
 
-EXPORT int shared_dismiss_device_registration_conflict(home *h, const char *device_id, i64 generation)
+EXPORT int shared_confirm_device_registration_conflict(home *h, const char *device_id, i64 generation)
 {
-    return shared_confirm_device_registration_conflict(h, device_id, generation);
+    return resolve_conflict(h, device_id, generation, 1);
 }
 
+EXPORT int shared_dismiss_device_registration_conflict(home *h, const char *device_id, i64 generation)
+{
+    return resolve_conflict(h, device_id, generation, 0);
+}
+
+/* The file of that name in this library's folder, open for reading, or NULL. */
+static FILE *open_beside_library(const char *name)
+{
+    char path[1024];
+#ifdef _WIN32
+    HMODULE self;
+    if (!GetModuleHandleExA(GET_MODULE_HANDLE_EX_FLAG_FROM_ADDRESS | GET_MODULE_HANDLE_EX_FLAG_UNCHANGED_REFCOUNT,
+            (LPCSTR)(void *)open_beside_library, &self) || !GetModuleFileNameA(self, path, sizeof path)) return NULL;
+    char *slash = strrchr(path, '\\');
+#else
+    Dl_info self;
+    if (!dladdr((void *)open_beside_library, &self) || !self.dli_fname) return NULL;
+    snprintf(path, sizeof path, "%s", self.dli_fname);
+    char *slash = strrchr(path, '/');
+#endif
+    if (!slash) return NULL;
+    snprintf(slash + 1, sizeof path - (size_t)(slash + 1 - path), "%s", name);
+    return fopen(path, "rb");
+}
+
+/* Copies the string value of "key" in a flat JSON object into out ("" when absent). */
+static void json_string(const char *json, const char *key, char *out, size_t size)
+{
+    char quoted[32];
+    size_t n = 0;
+    snprintf(quoted, sizeof quoted, "\"%s\"", key);
+    const char *p = strstr(json, quoted);
+    if (p) p += strlen(quoted) + strspn(p + strlen(quoted), " \t\r\n:");
+    if (p && *p == '"')
+        for (p++; *p && *p != '"' && n + 1 < size; p++) {
+            char c = *p;
+            if (c == '\\' && p[1]) c = *++p == 'n' ? '\n' : *p;
+            out[n++] = c;
+        }
+    out[n] = 0;
+}
+
+/* Compares dotted versions part by part, up to four parts; a missing part counts as 0. */
+static int compare_versions(const char *a, const char *b)
+{
+    int x[4] = { 0 }, y[4] = { 0 };
+    sscanf(a, "%d.%d.%d.%d", &x[0], &x[1], &x[2], &x[3]);
+    sscanf(b, "%d.%d.%d.%d", &y[0], &y[1], &y[2], &y[3]);
+    for (int i = 0; i < 4; i++)
+        if (x[i] != y[i]) return x[i] < y[i] ? -1 : 1;
+    return 0;
+}
+
+/* The offered release is the one release.json beside this library describes ("version",
+ * "binaryUrl", "assetSha256", "releaseNotes"); without the file nothing is offered. */
 EXPORT int shared_check_updates_manual(home *h, const char *platform, const char *arch, const char *version)
 {
     HOME_CALL(h);
     if (!platform || !arch || !version) { unlock(); return fail("Platform, architecture and version are required."); }
     snprintf(h->update_kind, sizeof h->update_kind, "checking");
     changed(h, UPDATE_STATE);
-    /* No release server: the running version is the newest one known here. */
-    snprintf(h->update_kind, sizeof h->update_kind, "no_update");
+    char release[8192] = "";
+    FILE *file = open_beside_library("release.json");
+    if (file) { release[fread(release, 1, sizeof release - 1, file)] = 0; fclose(file); }
+    json_string(release, "version", h->update_version, sizeof h->update_version);
+    json_string(release, "binaryUrl", h->update_url, sizeof h->update_url);
+    json_string(release, "assetSha256", h->update_sha256, sizeof h->update_sha256);
+    json_string(release, "releaseNotes", h->update_notes, sizeof h->update_notes);
+    int newer = h->update_version[0] && compare_versions(h->update_version, version) > 0;
+    snprintf(h->update_kind, sizeof h->update_kind, newer ? "update_available" : "no_update");
     changed(h, UPDATE_STATE);
     unlock();
     return 0;
@@ -1011,7 +1115,12 @@ EXPORT int shared_update_profile(home *h, const char *email, const char *first, 
 {
     HOME_CALL(h);
     (void)first; (void)last;
-    if (!email || !strchr(email, '@')) { unlock(); return fail("A valid e-mail address is required."); }
+    if (!email || !strchr(email, '@')) {
+        snprintf(h->account_message, sizeof h->account_message, "A valid e-mail address is required.");
+        changed(h, ACCOUNT_STATE);
+        unlock();
+        return fail(h->account_message);
+    }
     snprintf(h->profile_email, sizeof h->profile_email, "%s", email);
     snprintf(h->account_message, sizeof h->account_message, "Profile saved.");
     changed(h, ACCOUNT_STATE);
@@ -1019,15 +1128,17 @@ EXPORT int shared_update_profile(home *h, const char *email, const char *first, 
     return 0;
 }
 
+/* The outcome, changed or refused, reaches the account state with its message. */
 EXPORT int shared_change_password_with_current(home *h, const char *new_password, const char *current)
 {
     HOME_CALL(h);
-    if (!new_password || strlen(new_password) < 8) { unlock(); return fail("The new password needs at least 8 characters."); }
-    if (!current || !*current) { unlock(); return fail("The current password is required."); }
-    h->password_changed = 1;
+    const char *refusal = !new_password || strlen(new_password) < 8 ? "The new password needs at least 8 characters."
+        : !current || !*current ? "The current password is required." : NULL;
+    h->password_changed = refusal == NULL;
+    snprintf(h->account_message, sizeof h->account_message, "%s", refusal ? refusal : "Password changed.");
     changed(h, ACCOUNT_STATE);
     unlock();
-    return 0;
+    return refusal ? fail(refusal) : 0;
 }
 
 EXPORT int shared_request_account_deletion(home *h)
@@ -1102,11 +1213,26 @@ EXPORT int shared_request_top_up(home *h, const char *method, const char *curren
     h->billing_request++;
     snprintf(h->invoice_link, sizeof h->invoice_link, "%s", v->link);
     changed(h, BILLING_STATE);
+    changed(h, ACCOUNT_STATE);
     unlock();
     return 0;
 }
 
-EXPORT int shared_load_referral_program(home *h) { HOME_CALL(h); h->referral_loaded = 1; changed(h, ACCOUNT_STATE); unlock(); return 0; }
+/* The program carries one link, named from the signed-in account, until it is deleted. */
+EXPORT int shared_load_referral_program(home *h)
+{
+    HOME_CALL(h);
+    if (!h->referral_loaded) {
+        char *user = current_user(h);
+        snprintf(h->referral_link, sizeof h->referral_link, "%.*s", (int)strcspn(user ? user : "local", "@"),
+            user ? user : "local");
+        free(user);
+        h->referral_loaded = 1;
+    }
+    changed(h, ACCOUNT_STATE);
+    unlock();
+    return 0;
+}
 
 EXPORT char *shared_get_referral_json(home *h)
 {
@@ -1117,9 +1243,9 @@ EXPORT char *shared_get_referral_json(home *h)
     add(&b, "{\"name\":");
     add_string(&b, h->referral_loaded ? (user ? user : "local") : NULL);
     add(&b, ",\"earnedBalance\":\"0.00\",\"pendingBalance\":\"0.00\",\"cashback\":10,\"links\":[");
-    for (int i = 0; i < h->referral_count; i++) {
-        add(&b, "%s{\"name\":", i ? "," : "");
-        add_string(&b, h->referral_links[i]);
+    if (h->referral_link[0]) {
+        add(&b, "{\"name\":");
+        add_string(&b, h->referral_link);
         add(&b, "}");
     }
     add(&b, "]}");
@@ -1128,20 +1254,11 @@ EXPORT char *shared_get_referral_json(home *h)
     return finish(&b);
 }
 
-static int find_link(home *h, const char *name)
-{
-    for (int i = 0; i < h->referral_count; i++)
-        if (strcmp(h->referral_links[i], name) == 0) return i;
-    return -1;
-}
-
 EXPORT int shared_delete_referral_link(home *h, const char *name)
 {
     HOME_CALL(h);
-    int index = name ? find_link(h, name) : -1;
-    if (index < 0) { unlock(); return fail("Unknown link."); }
-    memmove(h->referral_links[index], h->referral_links[index + 1], (size_t)(h->referral_count - index - 1) * 40);
-    h->referral_count--;
+    if (!name || !h->referral_link[0] || strcmp(name, h->referral_link) != 0) { unlock(); return fail("Unknown link."); }
+    h->referral_link[0] = 0;
     changed(h, ACCOUNT_STATE);
     unlock();
     return 0;
@@ -1349,6 +1466,10 @@ EXPORT void *shared_create_login_viewmodel(token_storage *t, settings_storage *s
     login *l = new_handle(sizeof *l, LOGIN);
     l->tokens = t;
     snprintf(l->state, sizeof l->state, "idle");
+    lock();
+    l->next = g_logins;
+    g_logins = l;
+    unlock();
     return l;
 }
 
@@ -1357,6 +1478,8 @@ EXPORT void shared_dispose_login_viewmodel(login *l)
     if (!is_kind(l, LOGIN)) return;
     lock();
     cancel_owner(l);
+    for (login **p = &g_logins; *p; p = &(*p)->next)
+        if (*p == l) { *p = l->next; break; }
     l->kind = 0;
     free(l);
     unlock();
@@ -1444,8 +1567,26 @@ EXPORT int shared_prepare_telegram_code(login *l)
 
 EXPORT int shared_stop_telegram_auth(login *l) { LOGIN_CALL(l); set_login(l, "idle", NULL); unlock(); return 0; }
 
-/* Opens the bot link through the app; the sign-in then waits for the bot's confirmation, which
- * only the service could give. */
+#define TELEGRAM_CONFIRM_MS 3000
+
+typedef struct { login *login; int attempt; } telegram_wait;
+
+/* Plays the bot's confirmation on its own thread: the attempt still waiting completes the
+ * sign-in as the others do, unless the view model is gone or the wait was stopped. */
+static THREAD_RESULT confirm_telegram(void *arg)
+{
+    telegram_wait *wait = arg;
+    sleep_ms(TELEGRAM_CONFIRM_MS);
+    lock();
+    for (login *l = g_logins; l; l = l->next)
+        if (l == wait->login && l->telegram_attempt == wait->attempt && strcmp(l->state, "waiting_for_telegram") == 0)
+            sign_in(l, "telegram-user");
+    unlock();
+    free(wait);
+    THREAD_RETURN;
+}
+
+/* Opens the bot link through the app; the sign-in then waits for the bot's confirmation. */
 EXPORT int shared_login_via_telegram(login *l, void *open_url)
 {
     LOGIN_CALL(l);
@@ -1454,7 +1595,11 @@ EXPORT int shared_login_via_telegram(login *l, void *open_url)
     if (!l->telegram_code[0]) shared_prepare_telegram_code(l);
     snprintf(url, sizeof url, "tg://resolve?domain=zalvoliobot&start=%s", l->telegram_code);
     set_login(l, "waiting_for_telegram", NULL);
+    telegram_wait *wait = malloc(sizeof *wait);
+    wait->login = l;
+    wait->attempt = l->telegram_attempt = ++g_counter;
     ((open_url_fn)open_url)(url);
+    start_thread(confirm_telegram, wait);
     unlock();
     return 0;
 }

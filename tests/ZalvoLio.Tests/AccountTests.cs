@@ -15,7 +15,7 @@ public class AccountTests
     private static T Read<T>(nint json) => JsonSerializer.Deserialize<T>(NativeString.ReadAndFree(json)!, Options)!;
 
     [Fact]
-    public void ProfileDevicesInvoicesAndReferralsComeFromTheCoreInTheirShapes()
+    public void ProfilePasswordDevicesInvoicesAndReferralsComeFromTheCoreInTheirShapes()
     {
         using var core = new CoreHarness();
         core.SignIn("alice");
@@ -23,18 +23,38 @@ public class AccountTests
         NativeError.CallVoid(() => SharedNative.shared_update_profile(home.Handle, "alice@example.com", "Alice", "A"));
         var account = JsonFlowObserver<AccountState>.Snapshot(() => SharedNative.shared_get_account_state(home.Handle))!;
         Assert.Equal(("alice", "alice@example.com"), (account.Username, account.Email));
+        Assert.Throws<NativeInteropException>(() => NativeError.CallVoid(() =>
+            SharedNative.shared_change_password_with_current(home.Handle, "short", "old")));
+        account = JsonFlowObserver<AccountState>.Snapshot(() => SharedNative.shared_get_account_state(home.Handle))!;
+        Assert.Equal((false, false), (account.IsChangingPassword, account.PasswordChanged));
+        Assert.NotNull(account.AccountStatusMessage);
 
         var device = Assert.Single(Read<List<DeviceItem>>(SharedNative.shared_get_devices_json(home.Handle)));
         Assert.True(device.IsCurrentDevice);
         Assert.Equal(Environment.MachineName, device.Name);
 
         NativeError.CallVoid(() => SharedNative.shared_prepare_billing_methods(home.Handle, "DE"));
+        // The page refreshes its invoice list on each account change.
+        var invoices = new List<List<InvoiceItem>>();
+        JsonStringCallback onAccount = json =>
+        {
+            NativeString.ReadAndFree(json);
+            invoices.Add(Read<List<InvoiceItem>>(SharedNative.shared_get_invoices_json(home.Handle)));
+        };
+        var observation = SharedNative.shared_observe_account_state(home.Handle, onAccount);
         NativeError.CallVoid(() => SharedNative.shared_request_top_up(home.Handle, "card", "USD", "10"));
-        var invoice = Assert.Single(Read<List<InvoiceItem>>(SharedNative.shared_get_invoices_json(home.Handle)));
+        SharedNative.shared_cancel_observation(observation);
+        GC.KeepAlive(onAccount);
+        var invoice = Assert.Single(invoices[^1]);
         Assert.Equal(("10", "CREATED"), (invoice.Amount, invoice.Status));
         var billing = JsonFlowObserver<BillingState>.Snapshot(() => SharedNative.shared_get_billing_state(home.Handle))!;
         Assert.Equal(invoice.Link, billing.InvoiceLink);
         Assert.Equal("card", Assert.Single(billing.Options).Method);
+
+        NativeError.CallVoid(() => SharedNative.shared_load_referral_program(home.Handle));
+        var link = Assert.Single(Read<ReferralState>(SharedNative.shared_get_referral_json(home.Handle)).Links);
+        NativeError.CallVoid(() => SharedNative.shared_delete_referral_link(home.Handle, link.Name));
+        Assert.Empty(Read<ReferralState>(SharedNative.shared_get_referral_json(home.Handle)).Links);
 
         Assert.Throws<NativeInteropException>(() => NativeError.CallVoid(() => SharedNative.shared_request_top_up(home.Handle, "card", "USD", "-1")));
     }

@@ -9,7 +9,7 @@ namespace ZalvoLio.Tests;
 public class HomeTests
 {
     [Fact]
-    public void PickingACountryIsSavedAndProbingMeasuresEachDestinationThroughThePlatform()
+    public void PickingACountryIsSavedAndProbingAndTheSpeedTestMeasureThroughThePlatform()
     {
         using var core = new CoreHarness();
         using var home = core.CreateHome();
@@ -22,6 +22,9 @@ public class HomeTests
         Assert.Equal(state.DestinationCountries.Count, core.ProbedOutbounds.Count);
         Assert.All(state.DestinationLatencies.Values, latency => Assert.Equal(42, latency));
         Assert.True(home.SupportsDestinationProbing);
+
+        home.TestConnectivity();
+        Assert.Equal(42, home.GetHomeState().Latencies["socks-in"]);
     }
 
     [Fact]

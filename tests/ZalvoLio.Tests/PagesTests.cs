@@ -108,6 +108,7 @@ public class PagesTests
 
         var state = plans.GetState();
         Assert.False(state.IsLoading);
+        Assert.Equal("ready", state.CatalogState);
         Assert.Equal(["basic", "family"], state.Plans.Select(p => p.Slug));
         Assert.False(state.HasCurrentSubscription);
         Assert.False(state.CurrentCoverageActive);
