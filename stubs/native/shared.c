@@ -940,7 +940,8 @@ EXPORT int shared_refresh_account_summary(home *h)
 /* Probing asks the platform: each destination's outbound JSON goes through probeOutboundJson,
  * with an empty URL so that the platform's own default applies. The speed test measures the
  * selected destination (the quickest one on the automatic route) and keeps it under the SOCKS
- * inbound's tag, which Home shows. */
+ * inbound's tag, which Home shows. The pages read 0 as not measured, so a measurement under a
+ * millisecond counts as 1. */
 static void probe_all(home *h, int testing)
 {
     char *config = build_config(h, testing && h->selected[0] ? h->selected : NULL, "fallback", NULL);
@@ -952,6 +953,7 @@ static void probe_all(home *h, int testing)
         char saved = *end;
         *end = 0;
         i64 ms = h->vpn ? ((probe_json_fn)h->vpn->probe_json)(outbound, "", 5000) : -1;
+        if (ms == 0) ms = 1;
         *end = saved;
         outbound = end;
         if (!testing) h->destination_latency[i] = ms;
