@@ -41,6 +41,8 @@ static char *dup_string(const char *value)
     return copy;
 }
 
+EXPORT int zalvolio_transport_capture_stop(void);
+
 /* A handle is a slot number; 0 and below mean the engine did not start. */
 static int start(const char *config, int tun)
 {
@@ -78,7 +80,7 @@ EXPORT int zalvolio_simple_stop(int handle)
     if (g_running[handle] == 2) g_tun_running--;
     g_running[handle] = 0;
     /* The capture ends with the TUN engine, stopped with its snapshot as a stop call leaves it. */
-    if (!g_tun_running && g_capture_active) { g_capture_active = 0; g_capture_stopped = 1; }
+    if (!g_tun_running && g_capture_active) zalvolio_transport_capture_stop();
     return 0;
 }
 

@@ -1226,8 +1226,8 @@ EXPORT int shared_load_referral_program(home *h)
     HOME_CALL(h);
     if (!h->referral_loaded) {
         char *user = current_user(h);
-        snprintf(h->referral_link, sizeof h->referral_link, "%.*s", (int)strcspn(user ? user : "local", "@"),
-            user ? user : "local");
+        const char *owner = user ? user : "local";
+        snprintf(h->referral_link, sizeof h->referral_link, "%.*s", (int)strcspn(owner, "@"), owner);
         free(user);
         h->referral_loaded = 1;
     }
