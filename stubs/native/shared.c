@@ -244,7 +244,7 @@ typedef struct home {
     char selected[8];
     i64 speed, destination_latency[8];
     char error[160];
-    int conflict;
+    int other_device, conflict_dismissed;
     i64 session_generation;
     notification notifications[MAX_ITEMS]; int notification_count;
     char marking_read[40];
@@ -290,6 +290,9 @@ static int g_counter;
 
 static const char *const DESTINATIONS[] = { "DE", "NL", "US", "JP" };
 static const char BALANCE[] = "0.00";
+/* The account's other device beside this one: id, name, platform. */
+static const char *const OTHER_DEVICE[] = { "5f0c3a2e-7d41-4b8e-9a6f-2c1d8e4b7a90", "Laptop", "macos" };
+#define NOT_PROBED (-2)
 #define DESTINATION_COUNT 4
 
 static void *new_handle(size_t size, int kind)
@@ -480,6 +483,17 @@ static char *current_user(home *h)
     return NULL;
 }
 
+/* The other device conflicts with this one on a signed-in account until it leaves or the
+ * conflict is dismissed. */
+static int has_conflict(home *h)
+{
+    if (!h->other_device || h->conflict_dismissed) return 0;
+    char *user = current_user(h);
+    int signed_in = user != NULL;
+    free(user);
+    return signed_in;
+}
+
 static const char *REACHABILITY[] = { NULL, "VERIFYING", "REACHABLE", "UNREACHABLE" };
 
 static char *home_json(home *h)
@@ -493,7 +507,7 @@ static char *home_json(home *h)
     if (h->speed >= 0) add(&b, "\"socks-in\":%lld", h->speed);
     add(&b, "},\"destinationLatencies\":{");
     for (int i = 0, n = 0; i < DESTINATION_COUNT; i++)
-        if (h->destination_latency[i] >= 0) add(&b, "%s\"%s\":%lld", n++ ? "," : "", DESTINATIONS[i], h->destination_latency[i]);
+        if (h->destination_latency[i] != NOT_PROBED) add(&b, "%s\"%s\":%lld", n++ ? "," : "", DESTINATIONS[i], h->destination_latency[i]);
     add(&b, "},\"isProbingDestinations\":%s,\"isReloading\":%s,\"isTestingLatency\":%s,\"trafficUp\":0,"
         "\"trafficDown\":0,\"unreadNotifications\":%d,\"errorMessage\":",
         h->probing ? "true" : "false", h->reloading ? "true" : "false", h->testing ? "true" : "false",
@@ -502,7 +516,7 @@ static char *home_json(home *h)
     add(&b, ",\"balanceDepleted\":%s,\"reachability\":", strtod(BALANCE, NULL) <= 0 ? "true" : "false");
     add_string(&b, REACHABILITY[h->reachability]);
     add(&b, ",\"deviceRegistrationConflict\":");
-    if (h->conflict) {
+    if (has_conflict(h)) {
         add(&b, "{\"deviceId\":");
         add_string(&b, device_string(h->device, 2));
         add(&b, ",\"deviceName\":");
@@ -553,8 +567,8 @@ static char *account_json(home *h)
     add_string(&b, user);
     add(&b, ",\"email\":");
     add_string(&b, email);
-    add(&b, ",\"emailConfirmed\":false,\"deviceCount\":1,\"balance\":\"%s\",\"unreadNotifications\":%d}",
-        BALANCE, unread_count(h));
+    add(&b, ",\"emailConfirmed\":false,\"deviceCount\":%d,\"balance\":\"%s\",\"unreadNotifications\":%d}",
+        1 + h->other_device, BALANCE, unread_count(h));
     free(user);
     return finish(&b);
 }
@@ -729,7 +743,8 @@ static home *create_home(token_storage *t, settings_storage *s, device_info *d, 
     home *h = new_handle(sizeof *h, HOME);
     h->tokens = t; h->settings = s; h->device = d; h->vpn = v;
     h->speed = -1;
-    for (int i = 0; i < 8; i++) h->destination_latency[i] = -1;
+    for (int i = 0; i < 8; i++) h->destination_latency[i] = NOT_PROBED;
+    h->other_device = 1;
     if (!get_string(s, "selected_destination", h->selected, sizeof h->selected))
         snprintf(h->selected, sizeof h->selected, "%s", DESTINATIONS[0]);
     if (strcmp(h->selected, "auto") == 0) h->selected[0] = 0;
@@ -969,14 +984,13 @@ EXPORT int shared_test_connectivity(home *h) { HOME_CALL(h); probe_all(h, 1); un
 
 EXPORT int shared_supports_destination_probing(home *h) { return is_kind(h, HOME) && h->vpn != NULL; }
 
-/* Confirming registers this device in a new session generation; dismissing keeps the
- * registration as it was. Either clears the conflict. */
+/* Confirming registers this device in a new session generation and the other device leaves the
+ * account; dismissing keeps both. Either clears the conflict. */
 static int resolve_conflict(home *h, const char *device_id, i64 generation, int confirm)
 {
     HOME_CALL(h);
-    if (!h->conflict || generation != h->session_generation || !device_id) { unlock(); return fail("The conflict is no longer current."); }
-    h->conflict = 0;
-    if (confirm) h->session_generation++;
+    if (!has_conflict(h) || generation != h->session_generation || !device_id) { unlock(); return fail("The conflict is no longer current."); }
+    if (confirm) { h->session_generation++; h->other_device = 0; } else h->conflict_dismissed = 1;
     home_changed(h);
     unlock();
     return 0;
@@ -1098,8 +1112,13 @@ EXPORT char *shared_get_devices_json(home *h)
     add_string(&b, device_string(h->device, 2));
     add(&b, ",\"platform\":");
     add_string(&b, device_string(h->device, 0));
-    add(&b, ",\"trafficUsed\":0,\"trafficLimit\":0,\"isCurrentDevice\":true,\"online\":%s}]",
+    add(&b, ",\"trafficUsed\":0,\"trafficLimit\":0,\"isCurrentDevice\":true,\"online\":%s}",
         h->vpn_state == 2 ? "true" : "false");
+    if (h->other_device)
+        add(&b, ",{\"id\":\"%s\",\"name\":\"%s\",\"externalUuid\":\"%s\",\"platform\":\"%s\",\"trafficUsed\":0,"
+            "\"trafficLimit\":0,\"isCurrentDevice\":false,\"online\":false}", OTHER_DEVICE[0], OTHER_DEVICE[1],
+            OTHER_DEVICE[0], OTHER_DEVICE[2]);
+    add(&b, "]");
     unlock();
     return finish(&b);
 }
@@ -1107,7 +1126,12 @@ EXPORT char *shared_get_devices_json(home *h)
 EXPORT int shared_delete_device(home *h, const char *device_id)
 {
     HOME_CALL(h);
-    int rc = device_id && strcmp(device_id, device_string(h->device, 2)) == 0
+    int rc = 0;
+    if (h->other_device && device_id && strcmp(device_id, OTHER_DEVICE[0]) == 0) {
+        h->other_device = 0;
+        changed(h, ACCOUNT_STATE);
+        home_changed(h);
+    } else rc = device_id && strcmp(device_id, device_string(h->device, 2)) == 0
         ? fail("The current device cannot be removed.") : fail("Unknown device.");
     unlock();
     return rc;

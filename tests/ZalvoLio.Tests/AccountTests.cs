@@ -29,9 +29,12 @@ public class AccountTests
         Assert.Equal((false, false), (account.IsChangingPassword, account.PasswordChanged));
         Assert.NotNull(account.AccountStatusMessage);
 
-        var device = Assert.Single(Read<List<DeviceItem>>(SharedNative.shared_get_devices_json(home.Handle)));
-        Assert.True(device.IsCurrentDevice);
-        Assert.Equal(Environment.MachineName, device.Name);
+        var devices = Read<List<DeviceItem>>(SharedNative.shared_get_devices_json(home.Handle));
+        Assert.Equal((2, Environment.MachineName), (account.DeviceCount, Assert.Single(devices, d => d.IsCurrentDevice).Name));
+        // Removing the other device, as the page offers, also ends the registration conflict.
+        NativeError.CallVoid(() => SharedNative.shared_delete_device(home.Handle, Assert.Single(devices, d => !d.IsCurrentDevice).Id));
+        Assert.True(Assert.Single(Read<List<DeviceItem>>(SharedNative.shared_get_devices_json(home.Handle))).IsCurrentDevice);
+        Assert.Null(home.GetHomeState().DeviceRegistrationConflict);
 
         NativeError.CallVoid(() => SharedNative.shared_prepare_billing_methods(home.Handle, "DE"));
         // The page refreshes its invoice list on each account change.

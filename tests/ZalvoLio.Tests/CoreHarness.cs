@@ -16,6 +16,7 @@ internal sealed class CoreHarness : IDisposable
     public readonly List<(string Config, string Email, string Links)> VpnStarts = [];
     public readonly List<string> ProbedOutbounds = [];
     public int VpnStops;
+    public long ProbeLatency = 42;
     public bool Running;
     public WindowsDeviceInfo Device { get; } = new();
     public nint TokenStorage { get; }
@@ -61,7 +62,7 @@ internal sealed class CoreHarness : IDisposable
             Keep(new SharedNative.IntCallback(() => 10999)),
             Keep(new SharedNative.PingOutboundCallback((_, _, _, _) => -1)),
             Keep(new SharedNative.SetVlessRoutesCallback((_, _, _) => { })),
-            Keep(new SharedNative.ProbeOutboundJsonCallback((o, _, _) => { ProbedOutbounds.Add(Marshal.PtrToStringUTF8(o)!); return 42; })));
+            Keep(new SharedNative.ProbeOutboundJsonCallback((o, _, _) => { ProbedOutbounds.Add(Marshal.PtrToStringUTF8(o)!); return ProbeLatency; })));
     }
 
     public HomeViewModelHandle CreateHome() =>

@@ -15,6 +15,7 @@ public class HomeTests
         using var home = core.CreateHome();
 
         home.SetDestinationCountry("US");
+        Assert.Empty(home.GetHomeState().DestinationLatencies);
         home.ProbeAllDestinations();
 
         var state = home.GetHomeState();
@@ -25,7 +26,42 @@ public class HomeTests
 
         home.TestConnectivity();
         Assert.Equal(42, home.GetHomeState().Latencies["socks-in"]);
+
+        // A destination that did not answer is sent as -1, which the picker labels Unreachable.
+        core.ProbeLatency = -1;
+        home.ProbeAllDestinations();
+        Assert.Equal(state.DestinationCountries, home.GetHomeState().DestinationLatencies.Keys);
+        Assert.All(home.GetHomeState().DestinationLatencies.Values, latency => Assert.Equal(-1, latency));
     }
+
+    [Fact]
+    public void TheOtherDevicesRegistrationConflictIsDismissedOrConfirmedInItsOwnGeneration()
+    {
+        using var core = new CoreHarness();
+        core.SignIn("alice");
+        using var dismissing = core.CreateHome();
+        var conflict = dismissing.GetHomeState().DeviceRegistrationConflict!;
+        Assert.Equal((Environment.MachineName, false), (conflict.DeviceName, conflict.IsConfirming));
+        dismissing.DismissDeviceRegistrationConflict(conflict);
+        Assert.Null(dismissing.GetHomeState().DeviceRegistrationConflict);
+        Assert.Equal(2, Devices(dismissing).Count);
+        Assert.Throws<NativeInteropException>(() => dismissing.DismissDeviceRegistrationConflict(conflict));
+
+        using var confirming = core.CreateHome();
+        conflict = confirming.GetHomeState().DeviceRegistrationConflict!;
+        Assert.Throws<NativeInteropException>(() => confirming.ConfirmDeviceRegistrationConflict(
+            conflict with { SessionGeneration = conflict.SessionGeneration + 1 }));
+        confirming.ConfirmDeviceRegistrationConflict(conflict);
+        Assert.Null(confirming.GetHomeState().DeviceRegistrationConflict);
+        var device = Assert.Single(Devices(confirming));
+        Assert.Equal((conflict.DeviceId, true), (device.Id, device.IsCurrentDevice));
+        Assert.Throws<NativeInteropException>(() => confirming.ConfirmDeviceRegistrationConflict(conflict));
+        Assert.Throws<NativeInteropException>(() => NativeError.CallVoid(() => SharedNative.shared_delete_device(confirming.Handle, device.Id)));
+        Assert.Throws<NativeInteropException>(() => NativeError.CallVoid(() => SharedNative.shared_delete_device(confirming.Handle, "unknown")));
+    }
+
+    private static List<DeviceItem> Devices(HomeViewModelHandle home) =>
+        System.Text.Json.JsonSerializer.Deserialize<List<DeviceItem>>(NativeString.ReadAndFree(SharedNative.shared_get_devices_json(home.Handle))!)!;
 
     [Fact]
     public void AFailedCallThrowsWithTheCoresLastError()
