@@ -12,7 +12,7 @@ public class AccountTests
 {
     private static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
 
-    private static T Read<T>(nint json) => JsonSerializer.Deserialize<T>(NativeString.ReadAndFree(json)!, Options)!;
+    internal static T Read<T>(nint json) => JsonSerializer.Deserialize<T>(NativeString.ReadAndFree(json)!, Options)!;
 
     [Fact]
     public void ProfilePasswordDevicesInvoicesAndReferralsComeFromTheCoreInTheirShapes()

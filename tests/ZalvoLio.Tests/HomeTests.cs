@@ -61,7 +61,7 @@ public class HomeTests
     }
 
     private static List<DeviceItem> Devices(HomeViewModelHandle home) =>
-        System.Text.Json.JsonSerializer.Deserialize<List<DeviceItem>>(NativeString.ReadAndFree(SharedNative.shared_get_devices_json(home.Handle))!)!;
+        AccountTests.Read<List<DeviceItem>>(SharedNative.shared_get_devices_json(home.Handle));
 
     [Fact]
     public void AFailedCallThrowsWithTheCoresLastError()
