@@ -56,13 +56,11 @@ internal sealed class KillSwitch : IDisposable
 
         Log("Applying kill-switch (pre-TUN)...");
         // Creating the journal records the current default firewall policies before anything is
-        // changed.
-        _recovery = new NetworkStateJournal<FirewallPolicyState[]>(
+        // changed; a retry after a failed call keeps the journal that call made.
+        _recovery ??= new NetworkStateJournal<FirewallPolicyState[]>(
             WindowsNetworkState.DirectoryPath, "firewall",
             WindowsNetworkState.CaptureFirewall,
             WindowsNetworkState.RestoreFirewall);
-
-        _applied = true;
 
         // Clean up stale rules from previous run.
         WindowsFirewall.RemoveRules(RulePrefix);

@@ -374,7 +374,8 @@ internal sealed class VpnConnectionManager : IDisposable
         _recovery.Save();
         if (!WindowsIpHelper.CreateRoute(plan))
         {
-            // Failed routes are taken out of the journal so restore does not try to delete them.
+            // A route that already existed is not ours, so it is taken out of the journal and
+            // restore leaves it; a failed create throws.
             _recovery.State.AddedRoutes.Remove(plan);
             _recovery.Save();
         }

@@ -146,7 +146,7 @@ internal static class WindowsManagement
         WithServices(@"root\CIMV2", services =>
         {
             dynamic configurations = services.ExecQuery(
-                $"SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID='{adapterId:D}'");
+                $"SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID='{adapterId:B}'");
             var retainedComObjects = new List<object>();
             try
             {
