@@ -69,7 +69,7 @@ public static class PacketLoopTest
         }
         """;
 
-        var vpn = new VpnConnectionManager();
+        using var vpn = new VpnConnectionManager();
         vpn.LogMessage += msg => Console.WriteLine($"  {msg}");
         try
         {
@@ -85,7 +85,7 @@ public static class PacketLoopTest
 
             // Verbose ping: send 5 pings, wait for TUN traffic
             Console.WriteLine("  Pinging 8.8.8.8 (5 pings through TUN)...");
-            var pingProc = Process.Start(new ProcessStartInfo
+            using var pingProc = Process.Start(new ProcessStartInfo
             {
                 FileName = "ping",
                 Arguments = "-n 5 -w 1000 8.8.8.8",
@@ -226,15 +226,19 @@ public static class PacketLoopTest
         // Points Xray's asset lookup at the app directory rather than the directory of the
         // executable.
         srvInfo.Environment["XRAY_LOCATION_ASSET"] = AppDir;
-        srvProc = Process.Start(srvInfo);
-        if (srvProc == null)
-        { Console.Error.WriteLine("  [FAIL] Cannot start xray server"); return 1; }
-        await Task.Delay(2000);
 
         // The finally block stops the server process and removes its config on every exit path,
-        // including the early return when connect fails.
+        // including a server that cannot start and the early return when connect fails.
         try
         {
+            srvProc = Process.Start(srvInfo);
+            if (srvProc == null)
+            { Console.Error.WriteLine("  [FAIL] Cannot start xray server"); return 1; }
+            // The server's output is drained so a full pipe cannot stall it.
+            srvProc.BeginOutputReadLine();
+            srvProc.BeginErrorReadLine();
+            await Task.Delay(2000);
+
             // --- Full client with dns block + tagged routing ---
             string clientConfig = $$"""
             {
@@ -278,7 +282,7 @@ public static class PacketLoopTest
             }
             """;
 
-            var vpn = new VpnConnectionManager();
+            using var vpn = new VpnConnectionManager();
             vpn.LogMessage += msg => Console.WriteLine($"  {msg}");
 
             // The client's vless-out targets the local server on 12345, and the routing rules send
@@ -294,8 +298,7 @@ public static class PacketLoopTest
             // --- Echo test via TUN from physical adapter IP ---
             Console.WriteLine("  Fetching external IP through TUN→VLESS→direct...");
 
-            // If both fetches fail, only messages are printed. The stage still goes on to the
-            // throughput check and returns 0.
+            // If both fetches fail, the stage fails; otherwise it goes on to the throughput check.
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -327,6 +330,8 @@ public static class PacketLoopTest
                 {
                     Console.Error.WriteLine($"  [FAIL] Even IP-based request failed: {ex2.Message}");
                     Console.Error.WriteLine($"  TUN→ferrite→VLESS round-trip is broken");
+                    await vpn.DisconnectAsync();
+                    return 1;
                 }
             }
 
@@ -372,15 +377,19 @@ public static class PacketLoopTest
     }
 
     /// <summary>
-    /// Returns the first IPv4 address of the adapter with the alias 'Ethernet'. If there is no such
-    /// adapter or address, the output is empty and the result is an empty string.
+    /// Returns the first IPv4 address of the adapter that holds the first default route outside the
+    /// TUN adapter with a real next hop. If there is no such adapter or address, the output is empty
+    /// and the result is an empty string.
     /// </summary>
     static string GetPhysicalIp()
     {
-        var proc = Process.Start(new ProcessStartInfo
+        using var proc = Process.Start(new ProcessStartInfo
         {
             FileName = "powershell",
-            Arguments = "-NoProfile -Command \"(Get-NetIPAddress -InterfaceAlias 'Ethernet' -AddressFamily IPv4).IPAddress\"",
+            Arguments = "-NoProfile -Command \"(Get-NetIPAddress -AddressFamily IPv4 -InterfaceIndex (" +
+                "Get-NetRoute -DestinationPrefix '0.0.0.0/0' | " +
+                "Where-Object { $_.InterfaceAlias -ne 'VLESS.io VPN' -and $_.NextHop -ne '0.0.0.0' } | " +
+                "Select-Object -First 1 -ExpandProperty InterfaceIndex)).IPAddress\"",
             RedirectStandardOutput = true,
             UseShellExecute = false,
             CreateNoWindow = true,

@@ -104,7 +104,7 @@ public static class RouteManagerTest
             Console.WriteLine("  Spawning child process for adapter A (ungraceful exit)...");
             // Re-runs this executable with a flag, so adapter A is created and then abandoned
             // without this process's Destroy or Dispose running for it.
-            var childProc = Process.Start(new ProcessStartInfo
+            using var childProc = Process.Start(new ProcessStartInfo
             {
                 FileName = Process.GetCurrentProcess().MainModule!.FileName,
                 Arguments = "--wintun-create-and-exit",
@@ -153,7 +153,8 @@ public static class RouteManagerTest
 
             if (!string.IsNullOrWhiteSpace(nonTunRoutes))
             {
-                if (nonTunRoutes.Contains(FakeServerIp) || nonTunRoutes.Contains("0.0.0.0/1"))
+                if (nonTunRoutes.Contains(FakeServerIp) || nonTunRoutes.Contains("0.0.0.0/1")
+                    || nonTunRoutes.Contains("128.0.0.0/1"))
                 {
                     Console.Error.WriteLine($"  [WARN] Ghost routes found on other interfaces:");
                     Console.Error.WriteLine($"  {nonTunRoutes.Trim()}");
@@ -210,7 +211,7 @@ public static class RouteManagerTest
 
     private static string GetRouteTable()
     {
-        var proc = Process.Start(new ProcessStartInfo
+        using var proc = Process.Start(new ProcessStartInfo
         {
             FileName = "route",
             Arguments = "print",
@@ -227,7 +228,7 @@ public static class RouteManagerTest
 
     private static string RunPowerShell(string command)
     {
-        var proc = Process.Start(new ProcessStartInfo
+        using var proc = Process.Start(new ProcessStartInfo
         {
             FileName = "powershell",
             Arguments = $"-NoProfile -Command \"{command}\"",

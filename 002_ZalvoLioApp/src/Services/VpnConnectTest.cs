@@ -32,7 +32,7 @@ public static class VpnConnectTest
         // Only the first 8 of 32 hex characters are printed.
         Console.WriteLine("  Auth token: " + authToken.Substring(0, 8) + "...");
 
-        var vpn = new VpnConnectionManager();
+        using var vpn = new VpnConnectionManager();
         vpn.LogMessage += msg => Console.WriteLine("  " + msg);
 
         try
@@ -87,6 +87,11 @@ public static class VpnConnectTest
             await Task.Delay(1000);
             var adapterGone = !CheckTunAdapter();
             Console.WriteLine($"  TUN adapter removed: {adapterGone}");
+            if (!adapterGone)
+            {
+                Console.Error.WriteLine("[FAIL] TUN adapter still present after disconnect");
+                return 1;
+            }
             Console.WriteLine("[PASS] Disconnected cleanly");
 
             // ── Test 5: Reconnect (stress restart) ────────────────────────────
@@ -228,7 +233,7 @@ public static class VpnConnectTest
     {
         // Reads IPv4 addresses of the adapter named Ethernet only; with no such adapter the output
         // is empty and this throws.
-        var proc = Process.Start(new ProcessStartInfo
+        using var proc = Process.Start(new ProcessStartInfo
         {
             FileName = "powershell",
             Arguments = "-NoProfile -Command \"(Get-NetIPAddress -InterfaceAlias 'Ethernet' -AddressFamily IPv4).IPAddress\"",
@@ -262,7 +267,7 @@ public static class VpnConnectTest
     {
         try
         {
-            var proc = Process.Start(new ProcessStartInfo
+            using var proc = Process.Start(new ProcessStartInfo
             {
                 FileName = "powershell",
                 Arguments = $"-NoProfile -Command \"Get-NetAdapter -Name '{VpnConnectionManager.TunAdapterName}' -EA SilentlyContinue | Select-Object -First 1 Name\"",

@@ -155,7 +155,13 @@ internal sealed class WindowsCoreVpnService : IDisposable
             Marshal.GetFunctionPointerForDelegate(probeOutboundJsonDelegate));
 
         if (_handle == IntPtr.Zero)
-            throw new NativeInteropException(NativeError.GetLastError() ?? "Failed to create CoreVpnService");
+        {
+            // The error is read before Dispose releases the delegates, the platform string and
+            // the event subscriptions.
+            var error = NativeError.GetLastError() ?? "Failed to create CoreVpnService";
+            Dispose();
+            throw new NativeInteropException(error);
+        }
 
         Log("Created");
     }
@@ -355,7 +361,7 @@ internal sealed class WindowsCoreVpnService : IDisposable
             // A new API bootstrap drops cached outbounds from any earlier session. Otherwise
             // probes and route steering could use tags from the previous config.
             request = BeginEngineRequest(RouteEngineTarget.Proxy);
-            _vlessOutboundJsonByTag.Clear();
+            _vlessOutboundJsonByTag = new();
         }
 
         if (!_vpnService.CanStartProxy)
@@ -584,8 +590,8 @@ internal sealed class WindowsCoreVpnService : IDisposable
             : DefaultProbeUrl;
         var timeout = timeoutMs > 0 ? timeoutMs : DefaultProbeTimeoutMs;
 
-        // The dictionary is read without _engineLock. It is replaced wholesale on start, but
-        // cleared in place by StartApiBootstrapAsync.
+        // The dictionary is read without _engineLock. It is only ever replaced wholesale, never
+        // changed in place.
         _vlessOutboundJsonByTag.TryGetValue(outboundTag, out var outboundJson);
 
         if (_vpnService.IsHelperHostingEngine)

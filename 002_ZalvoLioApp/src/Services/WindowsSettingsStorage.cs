@@ -76,11 +76,12 @@ internal sealed class WindowsSettingsStorage : IDisposable
             Marshal.GetFunctionPointerForDelegate(getBoolDelegate),
             Marshal.GetFunctionPointerForDelegate(putBoolDelegate));
 
-        // The handles in _d1.._d4 stay allocated when this throws.
+        // The error is read before Dispose frees the handles in _d1.._d4.
         if (_handle == nint.Zero)
         {
-            throw new NativeInteropException(
-                NativeError.GetLastError() ?? "Failed to create SettingsStorage");
+            var error = NativeError.GetLastError() ?? "Failed to create SettingsStorage";
+            Dispose();
+            throw new NativeInteropException(error);
         }
     }
 

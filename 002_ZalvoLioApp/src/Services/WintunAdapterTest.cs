@@ -91,7 +91,7 @@ public static class WintunAdapterTest
                 CreateNoWindow = true,
                 RedirectStandardOutput = true,
             };
-            var child = Process.Start(childInfo);
+            using var child = Process.Start(childInfo);
             // Reading all output before waiting keeps the child from blocking on a full redirected
             // pipe.
             var output = child?.StandardOutput.ReadToEnd() ?? "";
@@ -146,7 +146,7 @@ public static class WintunAdapterTest
     {
         try
         {
-            var proc = Process.Start(new ProcessStartInfo
+            using var proc = Process.Start(new ProcessStartInfo
             {
                 FileName = "powershell",
                 Arguments = "-NoProfile -Command \"Get-NetAdapter -Name 'VLESS.io VPN' -ErrorAction SilentlyContinue | Select-Object -First 1 Name\"",

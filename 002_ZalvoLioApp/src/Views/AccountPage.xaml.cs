@@ -411,7 +411,8 @@ internal sealed partial class AccountPage : Page
             var linkName = link.Name;
             delBtn.Click += (s, a) =>
             {
-                SharedNative.shared_delete_referral_link(_viewModel!.Handle, linkName);
+                if (_viewModel == null) return;
+                SharedNative.shared_delete_referral_link(_viewModel.Handle, linkName);
                 DispatcherQueue.TryEnqueue(async () => { await Task.Delay(1000); RefreshReferral(); });
             };
             card.Children.Add(delBtn);

@@ -325,7 +325,9 @@ internal sealed partial class LoginPage : Page
                 GoogleSignInButton.Opacity = 1;
                 TelegramSignInButton.Visibility = Visibility.Visible;
                 TelegramSignInButton.Opacity = 1;
+                OtherOptionsButton.Visibility = Visibility.Collapsed;
                 PasswordModeButton.Visibility = Visibility.Visible;
+                PasswordModeButton.Opacity = 1;
                 PasswordModeButton.Content = Resources.GetString("LoginPasswordModeContent");
                 PasswordFormPanel.Visibility = Visibility.Collapsed;
                 break;
@@ -345,6 +347,7 @@ internal sealed partial class LoginPage : Page
                 // Hide OAuth buttons for signup
                 GoogleSignInButton.Visibility = Visibility.Collapsed;
                 TelegramSignInButton.Visibility = Visibility.Collapsed;
+                OtherOptionsButton.Visibility = Visibility.Collapsed;
                 PasswordModeButton.Visibility = Visibility.Collapsed;
                 PasswordFormPanel.Visibility = Visibility.Visible;
                 PasswordFormPanel.Opacity = 1;
@@ -365,6 +368,7 @@ internal sealed partial class LoginPage : Page
                 // Hide OAuth buttons for password reset
                 GoogleSignInButton.Visibility = Visibility.Collapsed;
                 TelegramSignInButton.Visibility = Visibility.Collapsed;
+                OtherOptionsButton.Visibility = Visibility.Collapsed;
                 PasswordModeButton.Visibility = Visibility.Collapsed;
                 PasswordFormPanel.Visibility = Visibility.Visible;
                 PasswordFormPanel.Opacity = 1;
