@@ -70,7 +70,7 @@ internal sealed class KillSwitch : IDisposable
         }
 
         // Allow loopback.
-        WindowsFirewall.AddRule("ZalvoLio-KS-Loopback", true, remoteAddresses: "127.0.0.0/8");
+        WindowsFirewall.AddRule("ZalvoLio-KS-Loopback", true, remoteAddresses: WindowsFirewall.LoopbackRemoteAddresses);
 
         // Allow the engine host's outbound proxy/data-plane connections.
         WindowsFirewall.AddRule("ZalvoLio-KS-EngineHost", true, program: EngineHostExePath);

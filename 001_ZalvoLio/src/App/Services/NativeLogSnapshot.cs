@@ -5,6 +5,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Microsoft.Win32.SafeHandles;
 
 namespace ZalvoLio.App.Services;
 
@@ -27,8 +28,8 @@ internal static class NativeLogSnapshot
     private const uint OpenReparsePoint = 0x00200000;
     private const uint BackupSemantics = 0x02000000;
 
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFileW(string path, uint access, uint share, nint security, uint disposition, uint flags, nint template);
+    [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true, CharSet = CharSet.Unicode)]
+    private static extern SafeFileHandle CreateFileW(string path, uint access, uint share, nint security, uint disposition, uint flags, nint template);
 
     internal static Result Read(string directory)
     {
@@ -45,7 +46,7 @@ internal static class NativeLogSnapshot
         return new Result(partial ? "partial" : any ? "complete" : "unavailable", current, previous, lifecycle);
     }
 
-    private static Microsoft.Win32.SafeHandles.SafeFileHandle OpenWindowsHandle(string path, bool directory)
+    private static SafeFileHandle OpenWindowsHandle(string path, bool directory)
     {
         // Directories are opened with read-attributes access and read sharing only, files with
         // read access and read/write sharing, both with the open-existing disposition and without
@@ -91,7 +92,7 @@ internal static class NativeLogSnapshot
         var names = new Stack<string>();
         for (var current = new DirectoryInfo(Path.GetDirectoryName(Path.GetFullPath(path))!); current != null; current = current.Parent)
             names.Push(current.FullName);
-        var opened = new List<Microsoft.Win32.SafeHandles.SafeFileHandle>();
+        var opened = new List<SafeFileHandle>();
         try
         {
             // Directory handles stay open until the file is opened and are released in the finally
@@ -171,7 +172,7 @@ internal static class NativeLogSnapshot
         catch (JsonException) { return new Result("unavailable", null, null, null); }
     }
 
-    private static byte[] Read(string directory, string name, int limit, ref bool partial)
+    private static byte[]? Read(string directory, string name, int limit, ref bool partial)
     {
         try
         {
@@ -179,16 +180,16 @@ internal static class NativeLogSnapshot
             var length = stream.Length;
             // An oversized file is skipped entirely and marks the snapshot partial; no truncated
             // copy is returned.
-            if (length > limit) { partial = true; return null!; }
+            if (length > limit) { partial = true; return null; }
             var bytes = new byte[checked((int)length)];
             stream.ReadExactly(bytes);
             // An empty file counts as absent, the same as a missing one.
-            return bytes.Length == 0 ? null! : bytes;
+            return bytes.Length == 0 ? null : bytes;
         }
-        catch (FileNotFoundException) { return null!; }
-        catch (DirectoryNotFoundException) { return null!; }
-        catch (IOException) { partial = true; return null!; }
-        catch (UnauthorizedAccessException) { partial = true; return null!; }
+        catch (FileNotFoundException) { return null; }
+        catch (DirectoryNotFoundException) { return null; }
+        catch (IOException) { partial = true; return null; }
+        catch (UnauthorizedAccessException) { partial = true; return null; }
     }
 
     /// <summary>

@@ -101,11 +101,10 @@ internal sealed class NetworkHardening : IDisposable
         }
 
         // ── SMHNR: disable via registry ──
-        using (var key = Registry.LocalMachine.CreateSubKey(
-            @"SOFTWARE\Policies\Microsoft\Windows NT\DNSClient"))
+        using (var key = Registry.LocalMachine.CreateSubKey(WindowsNetworkState.DnsPolicyPath))
         {
             // 1 disables smart multi-homed name resolution; Verify checks for this exact value.
-            key.SetValue("DisableSmartNameResolution", 1, RegistryValueKind.DWord);
+            key.SetValue(WindowsNetworkState.DnsPolicyName, 1, RegistryValueKind.DWord);
         }
 
         // ── LAN bypass routes (in addition to route isolation) ──
@@ -151,11 +150,10 @@ internal sealed class NetworkHardening : IDisposable
         // Smart DNS
         try
         {
-            using var key = Registry.LocalMachine.OpenSubKey(
-                @"SOFTWARE\Policies\Microsoft\Windows NT\DNSClient");
-            var val = key?.GetValue("DisableSmartNameResolution");
+            using var key = Registry.LocalMachine.OpenSubKey(WindowsNetworkState.DnsPolicyPath);
+            var value = key?.GetValue(WindowsNetworkState.DnsPolicyName);
             // The value must be a DWORD equal to 1; a missing key or value counts as a problem.
-            if (val is null || (int)val != 1)
+            if (value is null || (int)value != 1)
                 problems.Add("Smart DNS registry key not set");
         }
         catch { problems.Add("Cannot read Smart DNS registry key"); }

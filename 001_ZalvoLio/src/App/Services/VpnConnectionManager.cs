@@ -1,4 +1,6 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using ZalvoLio.App.Interop;
 
 namespace ZalvoLio.App.Services;
@@ -23,9 +25,9 @@ internal sealed class VpnConnectionManager : IDisposable
     /// physical-gateway lookup filter by this string.
     /// </summary>
     internal const string TunAdapterName = "VLESS.io VPN";
-    private const string TunAddress = "10.255.0.2";
+    internal const string TunAddress = "10.255.0.2";
     private const string TunGateway = "10.255.0.1";
-    private const int TunPrefixLength = 24;
+    internal const int TunPrefixLength = 24;
     private const int VpnMtu = 1500;
     private static readonly string LogPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -298,17 +300,15 @@ internal sealed class VpnConnectionManager : IDisposable
 
     private void PinServerRoute(string serverIp)
     {
-        var physIfIndex = _physicalIfIndex;
-        var physGateway = _physicalGateway;
-        Log($"Physical gateway: {physGateway} on ifIndex={physIfIndex}");
+        Log($"Physical gateway: {_physicalGateway} on ifIndex={_physicalIfIndex}");
 
         // serverIp may list several comma-separated addresses; blanks are skipped.
         foreach (var addressText in serverIp.Split(
             new[] { ',' }, StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
         {
             if (addressText == "0.0.0.0") continue;
-            var address = System.Net.IPAddress.Parse(addressText);
-            if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+            var address = IPAddress.Parse(addressText);
+            if (address.AddressFamily == AddressFamily.InterNetworkV6)
             {
                 // IPv6 addresses are pinned through the physical IPv6 adapter and gateway, which
                 // may differ from the IPv4 NIC.
@@ -320,7 +320,7 @@ internal sealed class VpnConnectionManager : IDisposable
                 continue;
             }
 
-            AddRoute($"{address}/32", physIfIndex, physGateway, 1,
+            AddRoute($"{address}/32", _physicalIfIndex, _physicalGateway, 1,
                 "Pin server " + addressText);
         }
     }

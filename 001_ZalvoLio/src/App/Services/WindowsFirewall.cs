@@ -40,7 +40,7 @@ internal static class WindowsFirewall
         RemoveRules("ZalvoLio-KS-");
     }
 
-        private static void SetDefaults(FirewallPolicyState[] state)
+    private static void SetDefaults(FirewallPolicyState[] state)
     {
         ValidateSnapshot(state);
         WindowsManagement.SetFirewallDefaults(state);

@@ -311,14 +311,14 @@ internal static class WindowsIpHelper
         const byte maximumPrefixLength = 128;
         const uint preferMetric = 1;
         const uint tunMtu = 1500;
-        var ipv4 = CreateTunAddress(luid, "10.255.0.2", 24);
+        var ipv4 = CreateTunAddress(luid, VpnConnectionManager.TunAddress, VpnConnectionManager.TunPrefixLength);
         // Each address gets its own stopwatch, started right after its creation, so each one has a
         // separate 5-second limit for duplicate-address detection. The IPv4 wait does not use up
         // the IPv6 time.
         var ipv4Deadline = Stopwatch.StartNew();
         var ipv6 = CreateTunAddress(luid, "fdff:ffff::2", maximumPrefixLength);
         var ipv6Deadline = Stopwatch.StartNew();
-        WaitForTunAddress(ref ipv4, 24, ipv4Deadline);
+        WaitForTunAddress(ref ipv4, VpnConnectionManager.TunPrefixLength, ipv4Deadline);
         WaitForTunAddress(ref ipv6, maximumPrefixLength, ipv6Deadline);
         foreach (var protocol in new ushort[] { Inet, Inet6 })
         {

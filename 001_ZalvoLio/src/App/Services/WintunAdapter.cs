@@ -17,8 +17,7 @@ internal sealed class WintunAdapter : IDisposable
     public const string AdapterName = "VLESS.io VPN";
     private const string TunnelType = "ZalvoLio";
     /// <summary>
-    /// 8 MiB (0x800000 bytes) ring capacity; StartSession's default uses the same value, so change
-    /// both together.
+    /// 8 MiB (0x800000 bytes) ring capacity, also StartSession's default.
     /// </summary>
     public const uint RingCapacity = 0x800000;
     /// <summary>
@@ -150,8 +149,8 @@ internal sealed class WintunAdapter : IDisposable
             Thread.Sleep(200);
         }
 
-        var g = AdapterGuid;
-        _adapter = _createAdapter!(AdapterName, TunnelType, ref g);
+        var requestedGuid = AdapterGuid;
+        _adapter = _createAdapter!(AdapterName, TunnelType, ref requestedGuid);
         if (_adapter == IntPtr.Zero)
         {
             // Read the error straight after the failed call, before any other P/Invoke can
@@ -162,8 +161,8 @@ internal sealed class WintunAdapter : IDisposable
             if (err == 183)
             {
                 Log("GUID conflict from prior crash — retrying with fresh GUID");
-                var g2 = Guid.NewGuid();
-                _adapter = _createAdapter!(AdapterName, TunnelType, ref g2);
+                var freshGuid = Guid.NewGuid();
+                _adapter = _createAdapter!(AdapterName, TunnelType, ref freshGuid);
             }
             if (_adapter == IntPtr.Zero)
             {
@@ -173,7 +172,7 @@ internal sealed class WintunAdapter : IDisposable
                     (err == 5 ? "Access denied — run as Administrator." : ""));
             }
         }
-        Log("Adapter 'VLESS.io VPN' created");
+        Log($"Adapter '{AdapterName}' created");
     }
 
     /// <summary>Gets the adapter's LUID.</summary>
@@ -181,8 +180,7 @@ internal sealed class WintunAdapter : IDisposable
     {
         // GetLuid and StartSession both need a live adapter handle from Create.
         if (_adapter == IntPtr.Zero) { throw new InvalidOperationException("Adapter not created"); }
-        long luid;
-        _getAdapterLuid!(_adapter, out luid);
+        _getAdapterLuid!(_adapter, out long luid);
         return luid;
     }
 
@@ -190,7 +188,7 @@ internal sealed class WintunAdapter : IDisposable
     /// Starts a packet session on the adapter.
     /// </summary>
     /// <param name="capacity">Ring buffer size in bytes (e.g., 0x800000 = 8 MiB).</param>
-    public void StartSession(uint capacity = 0x800000)
+    public void StartSession(uint capacity = RingCapacity)
     {
         if (_adapter == IntPtr.Zero) { throw new InvalidOperationException("Adapter not created"); }
         // A zero handle means failure; _session stays zero, so IsSessionActive remains false.
