@@ -13,20 +13,20 @@ public static class FlowBridgeLeakTest
         // Finalizers may free further objects, so a second collection follows them.
         System.GC.WaitForPendingFinalizers();
         System.GC.Collect();
-        System.Threading.Thread.Sleep(300);
+        Thread.Sleep(300);
     }
 
     public static int Run()
     {
-        System.Console.WriteLine("Flow bridge leak test: 10,000 subscribe/cancel cycles");
-        System.Console.WriteLine("=====================================================");
+        Console.WriteLine("Flow bridge leak test: 10,000 subscribe/cancel cycles");
+        Console.WriteLine("=====================================================");
 
         try
         {
             var vm = HomeViewModelHandle.CreateTest();
             try
             {
-                System.Console.WriteLine($"[OK] ViewModel created, initial VPN state: {vm.GetVpnState()}");
+                Console.WriteLine($"[OK] ViewModel created, initial VPN state: {vm.GetVpnState()}");
 
                 void RunBatch(int count)
                 {
@@ -36,10 +36,10 @@ public static class FlowBridgeLeakTest
                     }
                 }
 
-                System.Console.WriteLine("[..] Running 10,000 subscribe/cancel cycles...");
+                Console.WriteLine("[..] Running 10,000 subscribe/cancel cycles...");
 
                 // Wait for runtime/framework to fully initialize before measuring
-                System.Threading.Thread.Sleep(3000);
+                Thread.Sleep(3000);
 
                 var proc = System.Diagnostics.Process.GetCurrentProcess();
 
@@ -59,20 +59,20 @@ public static class FlowBridgeLeakTest
                 long delta12 = m2 - m1;
                 long delta23 = m3 - m2;
 
-                System.Console.WriteLine($"     After run 1 (warmup): {m1 / 1048576} MB");
-                System.Console.WriteLine($"     After run 2:          {m2 / 1048576} MB  (delta: {delta12 / 1024} KB)");
-                System.Console.WriteLine($"     After run 3:          {m3 / 1048576} MB  (delta: {delta23 / 1024} KB)");
+                Console.WriteLine($"     After run 1 (warmup): {m1 / 1048576} MB");
+                Console.WriteLine($"     After run 2:          {m2 / 1048576} MB  (delta: {delta12 / 1024} KB)");
+                Console.WriteLine($"     After run 3:          {m3 / 1048576} MB  (delta: {delta23 / 1024} KB)");
 
                 // The tight bound guards against unbounded growth per cycle.
                 if (delta23 > 8 * 1024 * 1024)
                 {
-                    System.Console.Error.WriteLine($"[FAIL] Possible leak: run3 delta {delta23 / 1024} KB exceeds 8 MB");
+                    Console.Error.WriteLine($"[FAIL] Possible leak: run3 delta {delta23 / 1024} KB exceeds 8 MB");
                     return 1;
                 }
 
-                System.Console.WriteLine("     No unbounded growth detected.");
-                System.Console.WriteLine();
-                System.Console.WriteLine("All Flow bridge tests passed.");
+                Console.WriteLine("     No unbounded growth detected.");
+                Console.WriteLine();
+                Console.WriteLine("All Flow bridge tests passed.");
                 return 0;
             }
             finally
@@ -82,7 +82,7 @@ public static class FlowBridgeLeakTest
         }
         catch (System.Exception ex)
         {
-            System.Console.Error.WriteLine($"[FAIL] {ex}");
+            Console.Error.WriteLine($"[FAIL] {ex}");
             return 1;
         }
     }

@@ -43,10 +43,10 @@ namespace ZalvoLio.App.Services
                 {
                     return false;
                 }
-                // Listeners on port 10999 are read for both families, so a second listener, or any
-                // IPv6 listener, makes the connected check fail.
-                var ipv4 = ReadListeners(2).Where(row => row.Port == 10999).ToArray();
-                var ipv6 = ReadListeners(23).Where(row => row.Port == 10999).ToArray();
+                // Listeners on the managed SOCKS port are read for both families, so a second
+                // listener, or any IPv6 listener, makes the connected check fail.
+                var ipv4 = ReadListeners(2).Where(row => row.Port == WindowsCoreVpnService.ManagedSocksPort).ToArray();
+                var ipv6 = ReadListeners(23).Where(row => row.Port == WindowsCoreVpnService.ManagedSocksPort).ToArray();
                 // When connected, exactly one IPv4 loopback listener owned by the helper must
                 // exist and none on IPv6; when disconnected, the helper must own no listener on
                 // the port. The process identity is checked again afterwards so that a PID reused

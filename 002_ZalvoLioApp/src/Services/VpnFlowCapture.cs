@@ -56,7 +56,7 @@ internal sealed class VpnFlowCapture : IDisposable
             // status is capture_start_failed.
             if (helper is null) throw new InvalidOperationException();
             requested = true;
-            await helper.SendCaptureAsync("transport_capture_start").ConfigureAwait(false);
+            await helper.SendCaptureAsync(TransportCaptureSession.StartCommand).ConfigureAwait(false);
             await _delay(TimeSpan.FromSeconds(10), _cancel.Token).ConfigureAwait(false);
         }
         // Stop must remain in a finally path even while connection shutdown cancels the
@@ -64,7 +64,7 @@ internal sealed class VpnFlowCapture : IDisposable
         catch (OperationCanceledException) { failure = "interrupted"; }
         catch { failure = "capture_start_failed"; }
         finally { if (requested) {
-            try { await helper!.SendCaptureAsync("transport_capture_stop").ConfigureAwait(false); }
+            try { await helper!.SendCaptureAsync(TransportCaptureSession.StopCommand).ConfigureAwait(false); }
             catch { failure = "capture_stop_unconfirmed"; }
         } }
         // A snapshot is taken after a full or cancelled countdown, but not when start or stop
@@ -73,7 +73,7 @@ internal sealed class VpnFlowCapture : IDisposable
         {
             try
             {
-                var response = await helper!.SendCaptureAsync("transport_capture_snapshot")
+                var response = await helper!.SendCaptureAsync(TransportCaptureSession.SnapshotCommand)
                     .ConfigureAwait(false);
                 snapshot = response.GetProperty("snapshot").Clone();
             }

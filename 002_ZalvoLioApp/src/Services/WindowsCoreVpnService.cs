@@ -12,7 +12,7 @@ namespace ZalvoLio.App.Services;
 /// </summary>
 internal sealed class WindowsCoreVpnService : IDisposable
 {
-    private const int ManagedSocksPort = 10999;
+    internal const int ManagedSocksPort = 10999;
     private const string DefaultProbeUrl = "http://1.1.1.1/cdn-cgi/trace";
     private const int DefaultProbeTimeoutMs = 5000;
     private enum RouteEngineTarget { None, Vpn, Proxy, ConnectedProxy }
@@ -61,17 +61,17 @@ internal sealed class WindowsCoreVpnService : IDisposable
     private readonly Func<DateTimeOffset> _helperQaUtcNow;
     internal bool ApiProxyReady { get; private set; }
 
-    private readonly GCHandle _d1;
-    private readonly GCHandle _d2;
-    private readonly GCHandle _d3;
-    private readonly GCHandle _d4;
-    private readonly GCHandle _d5;
-    private readonly GCHandle _d6;
-    private readonly GCHandle _d7;
-    private readonly GCHandle _d8;
-    private readonly GCHandle _d9;
-    private readonly GCHandle _d10;
-    private readonly GCHandle _d11;
+    private readonly GCHandle _startVpnHandle;
+    private readonly GCHandle _stopVpnHandle;
+    private readonly GCHandle _isRunningHandle;
+    private readonly GCHandle _startProxyHandle;
+    private readonly GCHandle _findPortHandle;
+    private readonly GCHandle _platformHandle;
+    private readonly GCHandle _supportsTunHandle;
+    private readonly GCHandle _managedSocksPortHandle;
+    private readonly GCHandle _pingOutboundHandle;
+    private readonly GCHandle _setVlessRoutesHandle;
+    private readonly GCHandle _probeOutboundJsonHandle;
 
     private static readonly string LogPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -129,17 +129,17 @@ internal sealed class WindowsCoreVpnService : IDisposable
         var probeOutboundJsonDelegate = new SharedNative.ProbeOutboundJsonCallback(OnProbeOutboundJson);
 
         // Keep GC handles alive so delegates are not collected while native holds them.
-        _d1 = GCHandle.Alloc(startDelegate);
-        _d2 = GCHandle.Alloc(stopDelegate);
-        _d3 = GCHandle.Alloc(isRunningDelegate);
-        _d4 = GCHandle.Alloc(startProxyDelegate);
-        _d5 = GCHandle.Alloc(findPortDelegate);
-        _d6 = GCHandle.Alloc(platformDelegate);
-        _d7 = GCHandle.Alloc(supportsTunDelegate);
-        _d8 = GCHandle.Alloc(getManagedSocksPortDelegate);
-        _d9 = GCHandle.Alloc(pingOutboundDelegate);
-        _d10 = GCHandle.Alloc(setVlessRoutesDelegate);
-        _d11 = GCHandle.Alloc(probeOutboundJsonDelegate);
+        _startVpnHandle = GCHandle.Alloc(startDelegate);
+        _stopVpnHandle = GCHandle.Alloc(stopDelegate);
+        _isRunningHandle = GCHandle.Alloc(isRunningDelegate);
+        _startProxyHandle = GCHandle.Alloc(startProxyDelegate);
+        _findPortHandle = GCHandle.Alloc(findPortDelegate);
+        _platformHandle = GCHandle.Alloc(platformDelegate);
+        _supportsTunHandle = GCHandle.Alloc(supportsTunDelegate);
+        _managedSocksPortHandle = GCHandle.Alloc(getManagedSocksPortDelegate);
+        _pingOutboundHandle = GCHandle.Alloc(pingOutboundDelegate);
+        _setVlessRoutesHandle = GCHandle.Alloc(setVlessRoutesDelegate);
+        _probeOutboundJsonHandle = GCHandle.Alloc(probeOutboundJsonDelegate);
 
         _handle = SharedNative.shared_create_core_vpn_service(
             Marshal.GetFunctionPointerForDelegate(startDelegate),
@@ -946,7 +946,7 @@ internal sealed class WindowsCoreVpnService : IDisposable
         switch (rc)
         {
             case 0: Log($"setRoute({tag}, {country}): applied"); break;
-            case -2: Log($"setRoute({tag}, {country}): outbound is non-VLESS, route addon not applicable"); break;
+            case FerriteNative.SetRouteNonVless: Log($"setRoute({tag}, {country}): outbound is non-VLESS, route addon not applicable"); break;
             default: Log($"setRoute({tag}, {country}): failed (rc={rc} — engine not running or tag missing)"); break;
         }
     }
@@ -1015,17 +1015,17 @@ internal sealed class WindowsCoreVpnService : IDisposable
             _handle = IntPtr.Zero;
         }
 
-        if (_d1.IsAllocated) _d1.Free();
-        if (_d2.IsAllocated) _d2.Free();
-        if (_d3.IsAllocated) _d3.Free();
-        if (_d4.IsAllocated) _d4.Free();
-        if (_d5.IsAllocated) _d5.Free();
-        if (_d6.IsAllocated) _d6.Free();
-        if (_d7.IsAllocated) _d7.Free();
-        if (_d8.IsAllocated) _d8.Free();
-        if (_d9.IsAllocated) _d9.Free();
-        if (_d10.IsAllocated) _d10.Free();
-        if (_d11.IsAllocated) _d11.Free();
+        if (_startVpnHandle.IsAllocated) _startVpnHandle.Free();
+        if (_stopVpnHandle.IsAllocated) _stopVpnHandle.Free();
+        if (_isRunningHandle.IsAllocated) _isRunningHandle.Free();
+        if (_startProxyHandle.IsAllocated) _startProxyHandle.Free();
+        if (_findPortHandle.IsAllocated) _findPortHandle.Free();
+        if (_platformHandle.IsAllocated) _platformHandle.Free();
+        if (_supportsTunHandle.IsAllocated) _supportsTunHandle.Free();
+        if (_managedSocksPortHandle.IsAllocated) _managedSocksPortHandle.Free();
+        if (_pingOutboundHandle.IsAllocated) _pingOutboundHandle.Free();
+        if (_setVlessRoutesHandle.IsAllocated) _setVlessRoutesHandle.Free();
+        if (_probeOutboundJsonHandle.IsAllocated) _probeOutboundJsonHandle.Free();
         // The platform string is freed last, after the native core has been disposed and can no
         // longer return it.
         Marshal.FreeCoTaskMem(_platformPtr);

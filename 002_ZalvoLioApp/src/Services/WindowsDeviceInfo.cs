@@ -15,7 +15,7 @@ internal sealed class WindowsDeviceInfo : IDisposable
 
     private IntPtr _handle;
     private bool _disposed;
-    private readonly GCHandle _d1, _d2, _d3;
+    private readonly GCHandle _platformHandle, _nameHandle, _uuidHandle;
     private readonly IntPtr _platformPtr, _namePtr, _uuidPtr;
 
     /// <summary>
@@ -31,9 +31,9 @@ internal sealed class WindowsDeviceInfo : IDisposable
         SharedNative.DeviceInfoStringCallback nameFn = () => _namePtr;
         SharedNative.DeviceInfoStringCallback uuidFn = () => _uuidPtr;
 
-        _d1 = GCHandle.Alloc(platformFn);
-        _d2 = GCHandle.Alloc(nameFn);
-        _d3 = GCHandle.Alloc(uuidFn);
+        _platformHandle = GCHandle.Alloc(platformFn);
+        _nameHandle = GCHandle.Alloc(nameFn);
+        _uuidHandle = GCHandle.Alloc(uuidFn);
 
         _handle = SharedNative.shared_create_device_info_with_versions(
             Marshal.GetFunctionPointerForDelegate(platformFn),
@@ -63,9 +63,9 @@ internal sealed class WindowsDeviceInfo : IDisposable
         if (_disposed) return;
         _disposed = true;
         if (_handle != IntPtr.Zero) { SharedNative.shared_dispose_handle(_handle); _handle = IntPtr.Zero; }
-        if (_d1.IsAllocated) _d1.Free();
-        if (_d2.IsAllocated) _d2.Free();
-        if (_d3.IsAllocated) _d3.Free();
+        if (_platformHandle.IsAllocated) _platformHandle.Free();
+        if (_nameHandle.IsAllocated) _nameHandle.Free();
+        if (_uuidHandle.IsAllocated) _uuidHandle.Free();
         Marshal.FreeCoTaskMem(_platformPtr);
         Marshal.FreeCoTaskMem(_namePtr);
         Marshal.FreeCoTaskMem(_uuidPtr);

@@ -29,10 +29,10 @@ internal sealed class WindowsSettingsStorage : IDisposable
     /// These handles keep the callback delegates reachable; native code holds only raw function
     /// pointers, so a collected delegate would leave them dangling.
     /// </summary>
-    private readonly GCHandle _d1;
-    private readonly GCHandle _d2;
-    private readonly GCHandle _d3;
-    private readonly GCHandle _d4;
+    private readonly GCHandle _getStringHandle;
+    private readonly GCHandle _putStringHandle;
+    private readonly GCHandle _getBoolHandle;
+    private readonly GCHandle _putBoolHandle;
 
     /// <summary>
     /// Gets the native handle to the settings storage.
@@ -64,10 +64,10 @@ internal sealed class WindowsSettingsStorage : IDisposable
         var getBoolDelegate = new SharedNative.SettingsGetBoolCallback(OnGetBool);
         var putBoolDelegate = new SharedNative.SettingsPutBoolCallback(OnPutBool);
 
-        _d1 = GCHandle.Alloc(getStringDelegate);
-        _d2 = GCHandle.Alloc(putStringDelegate);
-        _d3 = GCHandle.Alloc(getBoolDelegate);
-        _d4 = GCHandle.Alloc(putBoolDelegate);
+        _getStringHandle = GCHandle.Alloc(getStringDelegate);
+        _putStringHandle = GCHandle.Alloc(putStringDelegate);
+        _getBoolHandle = GCHandle.Alloc(getBoolDelegate);
+        _putBoolHandle = GCHandle.Alloc(putBoolDelegate);
 
         // Create native settings storage with the managed callbacks
         _handle = SharedNative.shared_create_settings_storage(
@@ -76,7 +76,7 @@ internal sealed class WindowsSettingsStorage : IDisposable
             Marshal.GetFunctionPointerForDelegate(getBoolDelegate),
             Marshal.GetFunctionPointerForDelegate(putBoolDelegate));
 
-        // The error is read before Dispose frees the handles in _d1.._d4.
+        // The error is read before Dispose frees the delegates' handles.
         if (_handle == nint.Zero)
         {
             var error = NativeError.GetLastError() ?? "Failed to create SettingsStorage";
@@ -210,10 +210,10 @@ internal sealed class WindowsSettingsStorage : IDisposable
             _handle = nint.Zero;
         }
 
-        if (_d1.IsAllocated) _d1.Free();
-        if (_d2.IsAllocated) _d2.Free();
-        if (_d3.IsAllocated) _d3.Free();
-        if (_d4.IsAllocated) _d4.Free();
+        if (_getStringHandle.IsAllocated) _getStringHandle.Free();
+        if (_putStringHandle.IsAllocated) _putStringHandle.Free();
+        if (_getBoolHandle.IsAllocated) _getBoolHandle.Free();
+        if (_putBoolHandle.IsAllocated) _putBoolHandle.Free();
     }
 }
 

@@ -568,10 +568,10 @@ internal sealed partial class AccountPage : Page
 
         try
         {
-            int result2;
+            int createResult;
             if (!logsRequested)
             {
-                result2 = SharedNative.shared_create_support_ticket(viewModel.Handle, summary, description);
+                createResult = SharedNative.shared_create_support_ticket(viewModel.Handle, summary, description);
             }
             else
             {
@@ -584,7 +584,7 @@ internal sealed partial class AccountPage : Page
                 _supportSubmission.SetLogBundle(bundle);
                 if (bundle.IsEmpty)
                 {
-                    result2 = SharedNative.shared_create_support_ticket(viewModel.Handle, summary, description);
+                    createResult = SharedNative.shared_create_support_ticket(viewModel.Handle, summary, description);
                 }
                 else
                 {
@@ -594,7 +594,7 @@ internal sealed partial class AccountPage : Page
                     var pin = System.Runtime.InteropServices.GCHandle.Alloc(bundle.ZipBytes, System.Runtime.InteropServices.GCHandleType.Pinned);
                     try
                     {
-                        result2 = SharedNative.shared_create_support_ticket_with_debug_log(
+                        createResult = SharedNative.shared_create_support_ticket_with_debug_log(
                             viewModel.Handle, summary, description, "",
                             pin.AddrOfPinnedObject(), bundle.ZipBytes.Length,
                             LogExporter.DefaultUploadFileName(DateTime.Now),
@@ -606,7 +606,7 @@ internal sealed partial class AccountPage : Page
             }
             // A nonzero result means failure. The native error text is preferred over the generic
             // message.
-            if (result2 != 0)
+            if (createResult != 0)
                 throw new NativeInteropException(NativeError.GetLastError() ?? Resources.GetString("AccountSupportFailed"));
             _supportSubmission.MarkDispatched();
             RefreshSupportSubmissionState();
