@@ -229,7 +229,6 @@ internal static class FerriteConfigHelper
                 return "Configured VLESS transport shape counts unavailable; observable user count unavailable.";
 
             var regular = 0;
-            var specialRegular = 0;
             var specialSplit = 0;
             var specialOther = 0;
             var fallbackRegular = 0;
@@ -341,22 +340,22 @@ internal static class FerriteConfigHelper
             return "[]";
         // The set collapses duplicate tags, so each tag appears once in the array.
         var tags = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var o in outs.EnumerateArray())
+        foreach (var outbound in outs.EnumerateArray())
         {
-            if (o.ValueKind != JsonValueKind.Object)
+            if (outbound.ValueKind != JsonValueKind.Object)
                 continue;
-            if (!o.TryGetProperty("protocol", out var proto) ||
+            if (!outbound.TryGetProperty("protocol", out var proto) ||
                 proto.ValueKind != JsonValueKind.String ||
                 proto.GetString() != "vless")
                 continue;
-            if (!o.TryGetProperty("tag", out var tagEl) ||
+            if (!outbound.TryGetProperty("tag", out var tagEl) ||
                 tagEl.ValueKind != JsonValueKind.String)
                 continue;
-            var t = tagEl.GetString();
-            if (t is not null && t.StartsWith("outbound-", StringComparison.Ordinal) && t.Length > 9)
-                tags.Add(t);
+            var tag = tagEl.GetString();
+            if (tag is not null && tag.StartsWith("outbound-", StringComparison.Ordinal) && tag.Length > 9)
+                tags.Add(tag);
         }
-        return System.Text.Json.JsonSerializer.Serialize(tags);
+        return JsonSerializer.Serialize(tags);
     }
 
     internal enum VlessTransportShape

@@ -28,7 +28,7 @@ internal sealed class WindowsVpnService : IDisposable
     private int _observedHealth = -1;
     private bool _withinHealthWindow;
     private long _healthSampleAt;
-    private System.Threading.Timer? _healthTimer;
+    private Timer? _healthTimer;
     private long _healthRevision;
     private readonly Func<long> _healthClock;
     private readonly bool _startHealthTimer;
@@ -468,7 +468,7 @@ internal sealed class WindowsVpnService : IDisposable
         PublishHealth();
         if (state == WindowsVpnState.Connected && _startHealthTimer)
         {
-            _healthTimer = new System.Threading.Timer(_ => _dispatcher.TryEnqueue(() =>
+            _healthTimer = new Timer(_ => _dispatcher.TryEnqueue(() =>
             {
                 if (!_disposed && revision == _healthRevision) PublishHealth();
             }), null, 1000, 1000);

@@ -219,7 +219,7 @@ internal sealed partial class SettingsPage : Page, Microsoft.UI.Xaml.Markup.ICom
         }
     }
 
-    private async System.Threading.Tasks.Task ShowUpdateResultDialogAsync(UpdateCheckStatus status)
+    private async Task ShowUpdateResultDialogAsync(UpdateCheckStatus status)
     {
         try
         {
@@ -300,7 +300,7 @@ internal sealed partial class SettingsPage : Page, Microsoft.UI.Xaml.Markup.ICom
         }
     }
 
-    private async System.Threading.Tasks.Task ShowSimpleDialogAsync(string title, string content)
+    private async Task ShowSimpleDialogAsync(string title, string content)
     {
         try
         {
@@ -321,7 +321,7 @@ internal sealed partial class SettingsPage : Page, Microsoft.UI.Xaml.Markup.ICom
         }
     }
 
-    private async System.Threading.Tasks.Task StartUpdateInstallAsync(UpdateCheckStatus status)
+    private async Task StartUpdateInstallAsync(UpdateCheckStatus status)
     {
         if (XamlRoot is null) return;
 
@@ -351,7 +351,7 @@ internal sealed partial class SettingsPage : Page, Microsoft.UI.Xaml.Markup.ICom
             DefaultButton = ContentDialogButton.Close,
         };
 
-        var cts = new System.Threading.CancellationTokenSource();
+        var cts = new CancellationTokenSource();
         // The Close button is labelled as cancel; clicking it cancels the token shared by the
         // download and the install request.
         progressDialog.CloseButtonClick += (_, _) => cts.Cancel();
@@ -394,7 +394,7 @@ internal sealed partial class SettingsPage : Page, Microsoft.UI.Xaml.Markup.ICom
 
             progressDialog.Hide();
             // Short pause after hiding the dialog before the app exits.
-            await System.Threading.Tasks.Task.Delay(500);
+            await Task.Delay(500);
             Microsoft.UI.Xaml.Application.Current.Exit();
         }
         catch (OperationCanceledException)
