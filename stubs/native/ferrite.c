@@ -1,6 +1,6 @@
 /*
  * Stand-in for the VPN engine `ferrite` (ferrite.dll on Windows, libferrite.so here), with the
- * exports declared in 002_ZalvoLioApp/src/Interop/FerriteNative.cs. It opens no tunnel:
+ * exports declared in ZalvoLio.App/src/Interop/FerriteNative.cs. It opens no tunnel:
  * engine handles, byte counters, outbound health and the transport capture's status and snapshot
  * are kept in memory so the app and the helper can run their code against it. Probing an
  * outbound times a TCP connect to the outbound's own server.

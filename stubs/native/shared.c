@@ -2,7 +2,7 @@
  * Stand-in for the native core library `shared` (shared.dll on Windows, libshared.so here).
  * The real core holds the view models, talks to the service's backend and builds the VPN
  * configuration; none of that can be had, so this file keeps the same exports, declared in
- * 002_ZalvoLioApp/src/Interop/SharedNative.cs, with the plainest working behaviour:
+ * ZalvoLio.App/src/Interop/SharedNative.cs, with the plainest working behaviour:
  *   - handles are real allocations released by their dispose calls;
  *   - state is JSON in the shapes of Interop/Dto, returned as strings freed by shared_free_string;
  *   - observe functions call back with the current state and again on each change until
