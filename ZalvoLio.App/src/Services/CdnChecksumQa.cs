@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -63,8 +64,7 @@ namespace ZalvoLio.App.Services
             }
         }
 
-        [System.Runtime.InteropServices.DllImport(
-            "iphlpapi.dll")]
+        [DllImport("iphlpapi.dll")]
         private static extern uint GetExtendedTcpTable(
             nint table, ref int size, bool sorted, int family,
             int tableClass, uint reserved);
@@ -83,7 +83,7 @@ namespace ZalvoLio.App.Services
             {
                 throw new IOException();
             }
-            var buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
+            var buffer = Marshal.AllocHGlobal(size);
             try
             {
                 var allocated = size;
@@ -95,7 +95,7 @@ namespace ZalvoLio.App.Services
                 {
                     throw new IOException();
                 }
-                var count = System.Runtime.InteropServices.Marshal.ReadInt32(buffer);
+                var count = Marshal.ReadInt32(buffer);
                 // The row sizes and the port and PID offsets match the owner-PID listener rows for
                 // AF_INET (2) and AF_INET6 (23).
                 var rowSize = family == 2 ? 24 : 56;
@@ -111,19 +111,19 @@ namespace ZalvoLio.App.Services
                     var entry = nint.Add(buffer, 4 + index * rowSize);
                     var portOffset = family == 2 ? 8 : 20;
                     var pidOffset = family == 2 ? 20 : 52;
-                    var raw = System.Runtime.InteropServices.Marshal.ReadInt32(entry, portOffset);
+                    var raw = Marshal.ReadInt32(entry, portOffset);
                     // The port field holds the value in network byte order in its low 16 bits, so
                     // the two low bytes are swapped; for example a raw low word of 0xF72A gives
                     // port 0x2AF7, which is 10999.
                     rows[index] = (((raw & 0xff) << 8) | ((raw >> 8) & 0xff),
-                        System.Runtime.InteropServices.Marshal.ReadInt32(entry, pidOffset),
-                        family == 2 && System.Runtime.InteropServices.Marshal.ReadInt32(entry, 4) == 0x0100007F);
+                        Marshal.ReadInt32(entry, pidOffset),
+                        family == 2 && Marshal.ReadInt32(entry, 4) == 0x0100007F);
                 }
                 return rows;
             }
             finally
         {
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            Marshal.FreeHGlobal(buffer);
         }
     }
 
