@@ -396,7 +396,7 @@ internal static class WindowsIpHelper
         if (IsMissing(error)) return;
         Check(error, "Read IP route for restoration");
         // Only remove the exact saved route; intervening configuration owns the new value.
-        if ((long)row.Metric != route.Metric) return;
+        if (row.Metric != route.Metric) return;
         error = DeleteIpForwardEntry2(ref row);
         if (!IsMissing(error)) Check(error, "Remove owned IP route");
     }
