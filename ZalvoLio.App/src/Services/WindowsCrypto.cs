@@ -109,5 +109,8 @@ internal static class WindowsCrypto
     internal delegate IntPtr RsaDecryptCallback(IntPtr encryptedBase64Ptr, IntPtr privateKeyPemPtr);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate nint RsaSignCallback(nint messagePtr, nint privateKeyPemPtr); [UnmanagedFunctionPointer(CallingConvention.Cdecl)] internal delegate void FreeSignatureCallback(nint signaturePtr);
+    internal delegate nint RsaSignCallback(nint messagePtr, nint privateKeyPemPtr);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate void FreeSignatureCallback(nint signaturePtr);
 }
